@@ -1,0 +1,17 @@
+using System.Diagnostics;
+
+namespace CommonLib.Debug
+{
+    public class Debugger
+    {
+        /// <summary>
+        /// Always returns false.
+        /// </summary>
+        public static bool isInDebug()
+        {
+            bool bResult = false;
+            return bResult;
+        }
+
+    }
+}

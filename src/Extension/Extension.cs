@@ -1,0 +1,108 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+
+namespace CommonLib.Extension
+{
+    /// <summary>
+    /// Reflection-based copy helpers.
+    /// </summary>
+    public static class Extension
+    {
+        /// <summary>
+        /// Copies public fields only, from a new instance made by the parameterless constructor.
+        /// Fields whose type implements ICloneable get Clone(). Other fields are copied by
+        /// reference. Lists and dictionaries are then updated by replacing their cloneable elements
+        /// in place.
+        /// </summary>
+        public static T Clone<T>(this T objSrc)
+        {
+            T obj = (T)System.Activator.CreateInstance(objSrc.GetType());
+            System.Type type = obj.GetType();
+            // Source and copy have the same runtime type, so fieldinfos[i] and MemberFieldinfo[i]
+            // refer to the same field.
+            FieldInfo[] fieldinfos = type.GetFields();
+            System.Type MemberType = objSrc.GetType();
+            FieldInfo[] MemberFieldinfo = MemberType.GetFields();
+
+            int i = 0;
+            foreach (FieldInfo f in MemberFieldinfo)
+            {
+                //判断类型是否继承了 ICloneable 接口
+                System.Type tType = f.FieldType.GetInterface("ICloneable", true);
+                if (tType != null)
+                {
+                    // A null ICloneable field throws NullReferenceException here.
+                    System.ICloneable Clone = (System.ICloneable)f.GetValue(objSrc);
+                    fieldinfos[i].SetValue(obj, Clone.Clone());
+                }
+                else
+                {
+                    fieldinfos[i].SetValue(obj, f.GetValue(objSrc));
+                }
+               
+                //判断类型是否实现了 IEnumerable 接口	
+                System.Type IDIEnum = f.FieldType.GetInterface("IEnumerable", true);
+                if (IDIEnum != null)
+                {
+                    IEnumerable DTE = (IEnumerable)f.GetValue(objSrc);
+                    System.Type IDList = fieldinfos[i].FieldType.GetInterface("IList", true);
+                    System.Type DicList = fieldinfos[i].FieldType.GetInterface("IDictionary", true);
+                    int index = 0;
+                    if (IDList != null)
+                    {
+                        // This is the list reference copied above, shared with objSrc unless the
+                        // list type itself was cloned. Assigning into it also changes the source's
+                        // list.
+                        IList listg = (IList)fieldinfos[i].GetValue(obj);
+                        foreach (object v in DTE)
+                        {
+                            tType = v == null ? null : v.GetType().GetInterface("ICloneable", true);
+                            if (tType != null)
+                            {
+                                System.ICloneable Clone = (System.ICloneable)v;
+                                listg[index] = Clone.Clone();
+                            }
+                            index++;
+
+                        }
+
+                    }
+                    else if (DicList != null)
+                    {
+                        System.Collections.IDictionary dictionary =
+                          (System.Collections.IDictionary)fieldinfos[i].GetValue(obj);
+                        index = 0;
+                        foreach (System.Collections.DictionaryEntry item in DTE)
+                        {
+                            // A null dictionary value throws here, unlike in the list branch,
+                            // which checks for null.
+                            tType = item.Value.GetType().GetInterface("ICloneable", true);
+                            if (tType != null)
+                            {
+                                System.ICloneable Clone = (System.ICloneable)item.Value;
+                                dictionary[item.Key] = Clone.Clone();
+                            }
+                            index++;
+                        }
+                    }
+
+
+                }
+                i++;
+            }
+            return obj;
+        }
+
+        /// <summary>
+        /// Element-wise clone into a new List. The result is always a List&lt;T&gt;, whatever the
+        /// input's concrete type.
+        /// </summary>
+        public static IList<T> Clone<T>(this IList<T> listToClone) where T : ICloneable
+        {
+            return listToClone.Select(item => (T)item.Clone()).ToList();
+        }
+    }
+}
