@@ -9,6 +9,8 @@ using System.Xml.Linq;
 
 namespace CommonLib.Common_PG
 {
+    using Debug = System.Diagnostics.Debug;
+
     /// <summary>
     /// 波形脚本解析类
     /// </summary>

@@ -378,7 +378,7 @@ namespace CommonLib.IO
                 DirectoryInfo di = new DirectoryInfo(DirName);
                 if (!di.Exists)
                 {
-                    CommonLib.IO.File.CommonFile.CreateDir(DirName);
+                    CommonLib.IO.CommonFile.CreateDir(DirName);
                 }
                 if (!fi.Exists)
                 {
@@ -463,7 +463,7 @@ namespace CommonLib.IO
                 DirectoryInfo di = new DirectoryInfo(DirName);
                 if (!di.Exists)
                 {
-                    CommonLib.IO.File.CommonFile.CreateDir(DirName);
+                    CommonLib.IO.CommonFile.CreateDir(DirName);
                 }
                 if (!fi.Exists)
                 {
@@ -536,7 +536,7 @@ namespace CommonLib.IO
                 DirectoryInfo di = new DirectoryInfo(DirName);
                 if (!di.Exists)
                 {
-                    CommonLib.IO.File.CommonFile.CreateDir(DirName);
+                    CommonLib.IO.CommonFile.CreateDir(DirName);
                 }
                 if (!fi.Exists)
                 {

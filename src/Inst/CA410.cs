@@ -1,6 +1,4 @@
-using CommonLib.Data;
 using CommonLib.LOG;
-using CommonLib.SharedMemory;
 using System;
 using System.Linq;
 using System.Management;

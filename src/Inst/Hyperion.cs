@@ -270,6 +270,24 @@ namespace CommonLib.Inst
             return bResult;
         }
 
+        /// <summary>
+        /// Hyperion 只有色度模式：只记下模式
+        /// </summary>
+        public override void SetMode(InstMode mode)
+        {
+            m_mode = mode;
+            OnPropertyChanged(nameof(Instmode));
+        }
+
+        public override bool ReadWaveForm(int points, ref double[] waveForm)
+        {
+            return false;
+        }
+
+        public override void SetSWBbyAngel(InstAngel instAngel)
+        {
+        }
+
         void BigAngle_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
             EventReceive.Set();

@@ -1,4 +1,3 @@
-using CommonLib.Excel;
 using CommonLib.IO;
 using CommonLib.LOG;
 using Newtonsoft.Json;

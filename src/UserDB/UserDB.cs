@@ -227,6 +227,7 @@ namespace CommonLib.UserDB
         Thread AutoLogout;
         private void EnAutoLogout()
         {
+            ManIO.GetIdleTime(); // 输入过滤器装在登录的界面线程上
             AutoLogout = new Thread(() =>
             {
                 while (true)

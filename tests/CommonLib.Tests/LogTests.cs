@@ -1,0 +1,210 @@
+using System;
+using System.IO;
+using System.Linq;
+using CommonLib;
+using CommonLib.LOG;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace CommonLib.Tests
+{
+    public class LogTests
+    {
+        static string ReadShared(string path)
+        {
+            using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (var reader = new StreamReader(stream))
+            {
+                return reader.ReadToEnd();
+            }
+        }
+
+        [Fact]
+        public void MessagesAreCountedAndFetchedPerLevelAndAll()
+        {
+            var logs = LogStorage.Logs;
+            int all = logs.Count((LogLevel)(-1));
+            int errors = logs.Count(LogLevel.Error);
+            int network = logs.Count(LogLevel.Network);
+
+            logs.Add(LogLevel.Error, "count error {0}", 1);
+            logs.Add(LogLevel.Network, "count network {0} {1}", 2, 3);
+            logs.Add(LogLevel.Network, "count network plain");
+
+            Assert.Equal(all + 3, logs.Count((LogLevel)(-1)));
+            Assert.Equal(errors + 1, logs.Count(LogLevel.Error));
+            Assert.Equal(network + 2, logs.Count(LogLevel.Network));
+            Assert.Equal("count error 1", logs.Fetch((int)LogLevel.Error, errors).Message);
+            Assert.Equal("count network 2 3", logs.Fetch((int)LogLevel.Network, network).Message);
+            Assert.Equal("count network plain", logs.Fetch(-1, all + 2).Message);
+            Assert.Equal(LogLevel.Network, logs.Fetch(-1, all + 1).Level);
+        }
+
+        [Fact]
+        public void RingKeepsTheNewestMaxSize()
+        {
+            var logs = new LogCollection(3);
+            for (int i = 0; i < 5; i++)
+            {
+                logs.Add(LogLevel.Trace, "ring " + i);
+            }
+
+            Assert.Equal(3, logs.Count((LogLevel)(-1)));
+            Assert.Equal(3, logs.Count(LogLevel.Trace));
+            Assert.Equal(5u, logs.ElementCount);
+            Assert.Equal(new[] { "ring 2", "ring 3", "ring 4" }, Enumerable.Range(0, 3).Select(i => logs.Fetch(-1, i).Message));
+            Assert.Equal("ring 4", logs.Fetch((int)LogLevel.Trace, 2).Message);
+        }
+
+        [Fact]
+        public void EventAddHandlerAddedTwiceIsCalledOnce()
+        {
+            int calls = 0;
+            LogElement seen = null;
+            EventHandler<LogElement> handler = (s, e) => { calls++; seen = e; };
+            LogStorage.Logs.EventAdd += handler;
+            LogStorage.Logs.EventAdd += handler;
+            try
+            {
+                LogStorage.Logs.Add(LogLevel.Warning, "event once");
+            }
+            finally
+            {
+                LogStorage.Logs.EventAdd -= handler;
+            }
+            LogStorage.Logs.Add(LogLevel.Warning, "after removal");
+
+            Assert.Equal(1, calls);
+            Assert.Equal("event once", seen.Message);
+        }
+
+        [Fact]
+        public void WriteToStreamWritesNumberTimeAndMessage()
+        {
+            var logs = new LogCollection(10);
+            logs.Add(LogLevel.Trace, "first");
+            logs.Add(LogLevel.Error, "second");
+            var stream = new MemoryStream();
+            using (var writer = new StreamWriter(stream))
+            {
+                logs.WriteToStream(writer);
+            }
+            var lines = System.Text.Encoding.UTF8.GetString(stream.ToArray()).Trim().Split('\n').Select(l => l.TrimEnd('\r')).ToArray();
+
+            Assert.Equal(2, lines.Length);
+            Assert.Matches(@"^0,\d{4}/\d\d/\d\d \d\d:\d\d:\d\d\.\d{3},first$", lines[0]);
+            Assert.Matches(@"^1,.*,second$", lines[1]);
+        }
+
+        [Fact]
+        public void SecuritMessageGoesOnlyToItsFile()
+        {
+            var logs = LogStorage.Logs;
+            logs.SecuritLogPath = Path.GetTempFileName();
+            try
+            {
+                int all = logs.Count((LogLevel)(-1));
+                uint number = logs.ElementCount;
+
+                logs.Add(LogLevel.SECURIT, "secret action");
+
+                Assert.Equal(all, logs.Count((LogLevel)(-1)));
+                Assert.Equal(number, logs.ElementCount);
+                Assert.Equal(0, logs.Count(LogLevel.SECURIT));
+                Assert.Contains("[SECURIT],", File.ReadAllText(logs.SecuritLogPath));
+                Assert.Contains(",[secret action]", File.ReadAllText(logs.SecuritLogPath));
+            }
+            finally
+            {
+                File.Delete(logs.SecuritLogPath);
+                logs.SecuritLogPath = "InnerInfo.xBin";
+            }
+        }
+
+        /// <summary>
+        /// Run by MessageReachesTheFileThatLog4netConfigNames in an AppDomain of its own, so that
+        /// this assembly is the entry assembly, as a program that uses the library is.
+        /// </summary>
+        static void Main(string[] args)
+        {
+            LogStorage.Logs.Add(LogLevel.Trace, args[0]);
+            CLog4NetParser.ErrorLine("error " + args[0]);
+            CLog4NetParser.FatalLine("fatal " + args[0]);
+            AppDomain.CurrentDomain.SetData("file", CLog4NetParser.GetFileName());
+        }
+
+        [Fact]
+        public void MessageReachesTheFileThatLog4netConfigNames()
+        {
+            string marker = "to log4net " + Guid.NewGuid();
+            File.Delete("CommonLib.Tests_log4net.config");
+            var domain = AppDomain.CreateDomain("program", null, AppDomain.CurrentDomain.SetupInformation);
+            string file;
+            try
+            {
+                domain.ExecuteAssembly(typeof(LogTests).Assembly.Location, new[] { marker });
+                file = (string)domain.GetData("file");
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+
+            Assert.True(File.Exists("CommonLib.Tests_log4net.config"));
+            Assert.EndsWith("CommonLib.log", file);
+            Assert.Equal("Log", Path.GetFileName(Path.GetDirectoryName(file)));
+            string text = ReadShared(file);
+            Assert.Contains("INFO  CommonLib.LOG.CLog4NetParser - [Trace],[", text);
+            Assert.Contains(",[" + marker + "]", text);
+            Assert.Contains("ERROR CommonLib.LOG.CLog4NetParser - error " + marker, text);
+            Assert.Contains("FATAL CommonLib.LOG.CLog4NetParser - fatal " + marker, text);
+        }
+
+        [Fact]
+        public void SetupThenGetFileNameGivesItsFile()
+        {
+            log4net.LogManager.ResetConfiguration();
+            CLog4NetParser.Setup("SetupTest");
+            try
+            {
+                string marker = "setup " + Guid.NewGuid();
+                CLog4NetParser.WriteLine(marker);
+
+                string file = CLog4NetParser.GetFileName();
+                Assert.EndsWith("SetupTest.log", file);
+                Assert.Contains(marker, ReadShared(file));
+            }
+            finally
+            {
+                log4net.LogManager.ResetConfiguration();
+            }
+        }
+
+        [Fact]
+        public void WithCommonLibLogOffMessagesGoToCommonX()
+        {
+            var logs = LogStorage.Logs;
+            int all = logs.Count((LogLevel)(-1));
+            string marker = Guid.NewGuid().ToString();
+            Common.LogTypeIsCommonLib = false;
+            try
+            {
+                logs.Add(LogLevel.Warning, "commonx {0}", marker);
+                logs.Add(LogLevel.Error, "commonx {0} {1}", marker, "e");
+                logs.Add(LogLevel.Trace, "commonx " + marker + " t");
+            }
+            finally
+            {
+                Common.LogTypeIsCommonLib = true;
+            }
+
+            Assert.Equal(all, logs.Count((LogLevel)(-1)));
+            string[] lines = File.ReadAllLines(CommonX.Log.LogFile).Where(l => l.Contains(marker)).ToArray();
+            Assert.Equal(3, lines.Length);
+            Assert.EndsWith(",Warning,commonx " + marker, lines[0]);
+            Assert.EndsWith(",Error,commonx " + marker + " e", lines[1]);
+            Assert.EndsWith(",Information,commonx " + marker + " t", lines[2]);
+        }
+    }
+}
