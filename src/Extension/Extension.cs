@@ -53,10 +53,14 @@ namespace CommonLib.Extension
                     int index = 0;
                     if (IDList != null)
                     {
-                        // This is the list reference copied above, shared with objSrc unless the
-                        // list type itself was cloned. Assigning into it also changes the source's
-                        // list.
+                        // A list copied above by reference is replaced by a new list of the same
+                        // type, so the clones below go into the copy and not into the source.
                         IList listg = (IList)fieldinfos[i].GetValue(obj);
+                        if (ReferenceEquals(listg, DTE))
+                        {
+                            listg = (IList)Activator.CreateInstance(fieldinfos[i].FieldType, DTE);
+                            fieldinfos[i].SetValue(obj, listg);
+                        }
                         foreach (object v in DTE)
                         {
                             tType = v == null ? null : v.GetType().GetInterface("ICloneable", true);

@@ -1,0 +1,103 @@
+using System;
+using System.Data;
+using System.IO;
+using System.Linq;
+using CommonLib.IO;
+using NPOI.SS.UserModel;
+using Xunit;
+
+namespace CommonLib.Tests
+{
+    public class ExcelTests
+    {
+        static DataTable Sample()
+        {
+            var dt = new DataTable("Data");
+            dt.Columns.Add("Name", typeof(string));
+            dt.Columns.Add("Count", typeof(int));
+            dt.Columns.Add("Level", typeof(double));
+            dt.Columns.Add("OK", typeof(bool));
+            dt.Rows.Add("a", 2, 1.5, true);
+            dt.Rows.Add("b", 3, null, false);
+            return dt;
+        }
+
+        static object[][] Rows(DataTable dt) => dt.Rows.Cast<DataRow>().Select(r => r.ItemArray).ToArray();
+
+        [Theory]
+        [InlineData("book.xlsx")]
+        [InlineData("book.xls")]
+        public void ExportedSheetsReadBack(string file)
+        {
+            using (new TempFolder())
+            {
+                Sample().ExportToExcel("First", file);
+                IWorkbook workbook;
+                using (var stream = File.OpenRead(file))
+                {
+                    workbook = WorkbookFactory.Create(stream);
+                }
+                workbook.GetSheet("First").GetRow(1).CreateCell(4).SetCellFormula("B2*3");
+                using (var stream = File.Create(file))
+                {
+                    workbook.Write(stream);
+                }
+                var other = new DataTable();
+                other.Columns.Add("X", typeof(string));
+                other.Rows.Add("x1");
+                other.ExportToExcel("Second", file);
+
+                DataSet ds = ExcelFileHelper.ExcelToDataSet(file);
+                Assert.Equal(new[] { "First", "Second" }, ds.Tables.Cast<DataTable>().Select(t => t.TableName));
+                var first = ds.Tables[0];
+                Assert.Equal(new[] { "Name", "Count", "Level", "OK", "F5" }, first.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
+                Assert.Equal(new[] { new object[] { "a", "2", "1.5", "TRUE", "6" }, new object[] { "b", "3", "", "FALSE", DBNull.Value } }, Rows(first));
+                Assert.Equal(new[] { new object[] { "x1" } }, Rows(ds.Tables[1]));
+
+                var withHeader = new DataTable();
+                Assert.True(ExcelFileHelper.ExcelToDataTable(withHeader, file, "First"));
+                Assert.Equal(Rows(first), Rows(withHeader));
+
+                var noHeader = new DataTable();
+                Assert.True(ExcelFileHelper.ExcelToDataTable(noHeader, file, "First", false));
+                Assert.Equal(new[] { "F0", "F1", "F2", "F3", "F4" }, noHeader.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
+                Assert.Equal(new object[] { "Name", "Count", "Level", "OK", DBNull.Value }, noHeader.Rows[0].ItemArray);
+                Assert.Equal("6", noHeader.Rows[1][4]);
+
+                var narrow = new DataTable();
+                narrow.Columns.Add("Only");
+                Assert.True(ExcelFileHelper.ExcelToDataTable(narrow, file, "First", false));
+                Assert.Equal(new object[] { "a" }, narrow.Rows[1].ItemArray.Take(1));
+
+                Assert.False(ExcelFileHelper.ExcelToDataTable(new DataTable(), file, "Missing"));
+                Assert.False(ExcelFileHelper.ExcelToDataTable(new DataTable(), "missing" + file, "First"));
+            }
+        }
+
+        [Fact]
+        public void CsvExportAndImportKeepTypes()
+        {
+            using (new TempFolder())
+            {
+                var dt = new DataTable();
+                dt.Columns.Add("平台编号", typeof(string));
+                dt.Columns.Add("Count", typeof(int));
+                dt.Columns.Add("Time", typeof(DateTime));
+                dt.Columns.Add("OK", typeof(bool));
+                dt.Rows.Add("P1", 1, new DateTime(2024, 5, 6, 7, 8, 9), true);
+
+                ExcelFileHelper.ExportToCsv(dt, "data.csv", false);
+                dt.Rows.Add("P2", 2, new DateTime(2024, 5, 6, 23, 0, 1), false);
+                ExcelFileHelper.ExportToCsv(dt, "data.csv", true);
+                ExcelFileHelper.ExportToCsv(dt, "new.csv", true);
+
+                Assert.Equal(new[] { "平台编号,Count,Time,OK", "[P1],1,2024-05-06-07:08:09,True", "[P2],2,2024-05-06-23:00:01,False" }, File.ReadAllLines("data.csv"));
+                Assert.Equal(new[] { "平台编号,Count,Time,OK", "[P2],2,2024-05-06-23:00:01,False" }, File.ReadAllLines("new.csv"));
+
+                var back = dt.Clone();
+                ExcelFileHelper.CsvToDataTable("data.csv", back);
+                Assert.Equal(Rows(dt), Rows(back));
+            }
+        }
+    }
+}

@@ -1,0 +1,145 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using CommonLib.Extension;
+using CommonLib.IO;
+using Xunit;
+
+namespace CommonLib.Tests
+{
+    public class FileTests
+    {
+        [Fact]
+        public void CommonFileListsCopiesAndDeletes()
+        {
+            using (var temp = new TempFolder())
+            {
+                Directory.CreateDirectory(Path.Combine("src", "sub"));
+                File.WriteAllText(Path.Combine("src", "a.csv"), "a");
+                File.WriteAllText(Path.Combine("src", "b.TXT"), "b");
+                File.WriteAllText(Path.Combine("src", "c.dat"), "c");
+                File.WriteAllText(Path.Combine("src", "sub", "d.csv"), "d");
+
+                Assert.Equal(new[] { "a.csv" }, CommonFile.GetAllFilesInDirectory("src", "*.csv").Select(f => f.Name));
+                Assert.Equal(new[] { "a.csv", "b.TXT" }, CommonFile.GetAllFilesInDirectory("src", new[] { ".CSV", ".txt" }).Select(f => f.Name).OrderBy(n => n));
+
+                Assert.True(CommonFile.DirectoryCopy("src", Path.Combine("copy", "deep")));
+                Assert.Equal("d", File.ReadAllText(Path.Combine("copy", "deep", "sub", "d.csv")));
+                Assert.Equal("a", File.ReadAllText(Path.Combine("copy", "deep", "a.csv")));
+                Assert.False(CommonFile.DirectoryCopy("nothing", "copy2"));
+                Assert.False(Directory.Exists("copy2"));
+
+                Assert.True(CommonFile.TestAndCreateDir(Path.Combine("made", "one")));
+                Assert.True(CommonFile.CreateDir(Path.Combine("made", "two")));
+                Assert.True(Directory.Exists(Path.Combine(temp.Path, "made", "one")));
+                Assert.True(Directory.Exists(Path.Combine(temp.Path, "made", "two")));
+
+                Assert.True(CommonFile.ForceDeleteDirctory(Path.Combine("copy", "deep", "sub")));
+                Assert.False(Directory.Exists(Path.Combine("copy", "deep", "sub")));
+
+                Directory.CreateDirectory(Path.Combine("mtp", "M1"));
+                File.WriteAllText(Path.Combine("mtp", "M1", "r1.Recipe"), "");
+                File.WriteAllText(Path.Combine("mtp", "M1", "r2.XMLRecipe"), "");
+                Assert.Equal(new[] { "r1" }, CommonFile.LoadRecipeFromModelPath("M1"));
+                Assert.Equal(new[] { "r2.XMLRecipe" }, CommonFile.LoadXMLRecipeWithFullPathFromModelPath("M1").Select(Path.GetFileName));
+                Assert.True(File.Exists(CommonFile.LoadXMLRecipeWithFullPathFromModelPath("M1")[0]));
+                Assert.Empty(CommonFile.LoadRecipeFromModelPath("M2"));
+
+                Assert.True(CommonFile.ArraysEqual(new[] { 1, 2 }, new[] { 1, 2 }));
+                Assert.False(CommonFile.ArraysEqual(new[] { 1, 2 }, new[] { 1, 3 }));
+                Assert.False(CommonFile.ArraysEqual(new[] { 1 }, new[] { 1, 2 }));
+                Assert.False(CommonFile.ArraysEqual(null, new[] { 1 }));
+            }
+        }
+
+        [Fact]
+        public void WatcherRaisesCreatedForMatchingFiles()
+        {
+            using (var temp = new TempFolder())
+            {
+                var created = new List<string>();
+                var seen = new ManualResetEvent(false);
+                using (var watcher = new MyFileSystemWatchcher(temp.Path, "*.csv"))
+                {
+                    watcher.Created += (s, e) => { lock (created) created.Add(e.Name); seen.Set(); };
+                    File.WriteAllText("skip.txt", "x");
+                    File.WriteAllText("new.csv", "x");
+                    Assert.True(seen.WaitOne(10000));
+                    Thread.Sleep(500);
+                }
+                Assert.Equal(new[] { "new.csv" }, created);
+                Assert.ThrowsAny<Exception>(() => new MyFileSystemWatchcher(Path.Combine(temp.Path, "missing"), "*.*"));
+            }
+        }
+
+        static void TranslateWords(List<string> results)
+        {
+            var translate = new Translate.Translate();
+            results.Add(translate.GetTranslate("开始"));
+            results.Add(translate.GetTranslate("新词"));
+        }
+
+        [Fact]
+        public void TranslateUsesTheTableAndSavesNewWords()
+        {
+            using (new TempFolder())
+            {
+                File.WriteAllText("TranslateDic.json", "{\"开始\":\"Start\"}");
+                var results = new List<string>();
+                TranslateWords(results);
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+
+                Assert.Equal(new[] { "Start", "新词" }, results);
+                var saved = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText("TranslateDic.json"));
+                Assert.Equal(new Dictionary<string, string> { { "开始", "Start" }, { "新词", "新词" } }, saved);
+            }
+        }
+
+        public class Part : ICloneable
+        {
+            public string Name;
+            public object Clone() => new Part { Name = Name };
+        }
+
+        public class Holder
+        {
+            public int Number;
+            public string Text;
+            public Part Main;
+            public Part[] Array;
+            public List<Part> List;
+        }
+
+        [Fact]
+        public void CloneCopiesFieldsAndClonesCloneables()
+        {
+            var src = new Holder
+            {
+                Number = 5,
+                Text = "t",
+                Main = new Part { Name = "m" },
+                Array = new[] { new Part { Name = "a" } },
+                List = new List<Part> { new Part { Name = "l1" }, new Part { Name = "l2" } },
+            };
+
+            Holder copy = src.Clone();
+
+            Assert.Equal(5, copy.Number);
+            Assert.Equal("t", copy.Text);
+            Assert.NotSame(src.Main, copy.Main);
+            Assert.Equal("m", copy.Main.Name);
+            Assert.NotSame(src.Array[0], copy.Array[0]);
+            Assert.Equal("a", copy.Array[0].Name);
+            Assert.Equal(new[] { "l1", "l2" }, copy.List.Select(p => p.Name));
+            Assert.NotSame(src.List[1], copy.List[1]);
+
+            IList<Part> list = new List<Part> { new Part { Name = "x" } };
+            IList<Part> cloned = Extension.Extension.Clone(list);
+            Assert.NotSame(list[0], cloned[0]);
+            Assert.Equal("x", cloned[0].Name);
+        }
+    }
+}
