@@ -78,12 +78,11 @@ namespace CommonLib.PatternFile
                     uint LoopCount = waveSlice.LoopCount;
                     float LoopSigTime = 0;
                     // The scan adds the times of the head, the child slices and the tail, then
-                    // stops at the first slice of any other type. That slice's time is also added
-                    // before the break, and Index is left pointing at it.
+                    // stops at the first slice of any other type, and Index is left on the last
+                    // slice of the loop.
                     do
                     {
                         waveSlice = WaveSliceArray[Index];
-                        LoopSigTime += waveSlice.Time;
                         if (waveSlice.waveType != eWaveSliceType.Wave_HEAD &&
                              waveSlice.waveType != eWaveSliceType.WAVE_CHILD &&
                              waveSlice.waveType != eWaveSliceType.WAVE_TAIL)
@@ -92,9 +91,11 @@ namespace CommonLib.PatternFile
                         }
                         else
                         {
+                            LoopSigTime += waveSlice.Time;
                             Index++;
                         }
                     } while (Index < SliceCount);
+                    Index--;
                     // One pass is multiplied by the head's repeat count. For example, head 0 +
                     // child 2 + tail 0 repeated 3 times gives 6.
                     time = LoopSigTime * LoopCount;
@@ -153,8 +154,8 @@ namespace CommonLib.PatternFile
                             int headPos = i;
                             //按1个循环计算单次循环时间
                             listWaveSlice[i].LoopCount = 1;
-                            // GetWaveSliceTime moves i past the loop, so the for loop does not
-                            // count the child and tail slices again.
+                            // GetWaveSliceTime leaves i on the loop's tail, so the for loop does
+                            // not count the child and tail slices again.
                             oneCylceTime += GetWaveSliceTime(listWaveSlice, ref i);
                             //cycle次数还原为0
                             listWaveSlice[headPos].LoopCount = 0;
@@ -166,8 +167,11 @@ namespace CommonLib.PatternFile
                     }
                 }
                 // The number of passes that fit in the time left over. For example, period 10,
-                // other slices 4 and one pass 1.5 gives floor(6 / 1.5) = 4.
+                // other slices 4 and one pass 1.5 gives floor(6 / 1.5) = 4. It becomes the loop
+                // head's repeat count.
                 int newCycle = (int)Math.Floor((period - leftTime) / oneCylceTime);
+                specials.First().LoopCount = (uint)newCycle;
+                success = true;
             }
             return success;
         }
