@@ -98,6 +98,8 @@ namespace CommonLib.Web
             string result = "";
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
             req.Method = "POST";
+            // A POST without a body still states its length; servers answer 411 without it.
+            req.ContentLength = 0;
             if (webProxy != null)
                 req.Proxy = webProxy;
             req.CookieContainer = mCookie;

@@ -183,7 +183,7 @@ namespace CommonLib.Windows
         public static int GetColumnIndex(DataGridView dview, String columnName)
         {
             int columnIndex = -1;
-            for (int j = 0; j < dview.Columns.GetColumnCount(DataGridViewElementStates.None); j++)
+            for (int j = 0; j < dview.Columns.Count; j++)
             {
                 if (dview.Columns[j].Name == columnName)
                 {

@@ -30,10 +30,10 @@ namespace CommonLib.Tests
     static class Dialogs
     {
         /// <summary>
-        /// Runs action on this thread and answers every modal dialog it shows with answer;
-        /// returns how many were answered.
+        /// Runs action on this thread and answers every modal dialog it shows with answer, after
+        /// fill (if any) has worked on the dialog; returns how many were answered.
         /// </summary>
-        public static int Answer(DialogResult answer, Action action)
+        public static int Answer(DialogResult answer, Action action, Action<Form> fill = null)
         {
             int answered = 0;
             using (var timer = new Timer { Interval = 50 })
@@ -42,6 +42,7 @@ namespace CommonLib.Tests
                 {
                     foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToArray())
                     {
+                        fill?.Invoke(form);
                         form.DialogResult = answer;
                         answered++;
                     }
