@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using CommonLib.IO;
 using Xunit;
+using static CommonLib.Tests.Tables;
 
 namespace CommonLib.Tests
 {
@@ -20,8 +21,6 @@ namespace CommonLib.Tests
             dt.Rows.Add("b", false, 2);
             return dt;
         }
-
-        static object[][] Rows(DataTable dt) => dt.Rows.Cast<DataRow>().Select(r => r.ItemArray).ToArray();
 
         [Fact]
         public void TableWithHeaderSavesAndLoadsBack()

@@ -5,6 +5,7 @@ using System.Linq;
 using CommonLib.IO;
 using NPOI.SS.UserModel;
 using Xunit;
+using static CommonLib.Tests.Tables;
 
 namespace CommonLib.Tests
 {
@@ -21,8 +22,6 @@ namespace CommonLib.Tests
             dt.Rows.Add("b", 3, null, false);
             return dt;
         }
-
-        static object[][] Rows(DataTable dt) => dt.Rows.Cast<DataRow>().Select(r => r.ItemArray).ToArray();
 
         [Theory]
         [InlineData("book.xlsx")]

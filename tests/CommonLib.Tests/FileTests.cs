@@ -141,5 +141,11 @@ namespace CommonLib.Tests
             Assert.NotSame(list[0], cloned[0]);
             Assert.Equal("x", cloned[0].Name);
         }
+
+        [Fact]
+        public void DebuggerIsNeverInDebug()
+        {
+            Assert.False(CommonLib.Debug.Debugger.isInDebug());
+        }
     }
 }

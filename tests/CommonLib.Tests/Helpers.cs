@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -52,5 +53,11 @@ namespace CommonLib.Tests
             }
             return answered;
         }
+    }
+
+    static class Tables
+    {
+        /// <summary>The values of each row of dt, in order.</summary>
+        public static object[][] Rows(DataTable dt) => dt.Rows.Cast<DataRow>().Select(r => r.ItemArray).ToArray();
     }
 }

@@ -7,6 +7,7 @@ using System.Linq;
 using System.Windows.Forms;
 using CommonLib.PatternFile;
 using Xunit;
+using static CommonLib.Tests.Tables;
 using WaveType = CommonLib.PatternFile.PatternAnyWaveFile.eWaveSliceType;
 using WaveSlice = CommonLib.PatternFile.PatternAnyWaveFile.WaveSlice;
 
@@ -14,8 +15,6 @@ namespace CommonLib.Tests
 {
     public class PatternFileTests
     {
-        static object[][] Rows(DataTable dt) => dt.Rows.Cast<DataRow>().Select(r => r.ItemArray).ToArray();
-
         [Fact]
         public void PatternFilesOpenCreateAndSave()
         {
