@@ -14,8 +14,8 @@ namespace CommonLib.Extension
         /// <summary>
         /// Copies public fields only, from a new instance made by the parameterless constructor.
         /// Fields whose type implements ICloneable get Clone(). Other fields are copied by
-        /// reference. Lists and dictionaries are then updated by replacing their cloneable elements
-        /// in place.
+        /// reference, and null fields stay null. Lists and dictionaries then get copies of their own
+        /// whose cloneable elements are clones.
         /// </summary>
         public static T Clone<T>(this T objSrc)
         {
@@ -34,9 +34,8 @@ namespace CommonLib.Extension
                 System.Type tType = f.FieldType.GetInterface("ICloneable", true);
                 if (tType != null)
                 {
-                    // A null ICloneable field throws NullReferenceException here.
                     System.ICloneable Clone = (System.ICloneable)f.GetValue(objSrc);
-                    fieldinfos[i].SetValue(obj, Clone.Clone());
+                    fieldinfos[i].SetValue(obj, Clone == null ? null : Clone.Clone());
                 }
                 else
                 {
@@ -45,7 +44,7 @@ namespace CommonLib.Extension
                
                 //判断类型是否实现了 IEnumerable 接口	
                 System.Type IDIEnum = f.FieldType.GetInterface("IEnumerable", true);
-                if (IDIEnum != null)
+                if (IDIEnum != null && f.GetValue(objSrc) != null)
                 {
                     IEnumerable DTE = (IEnumerable)f.GetValue(objSrc);
                     System.Type IDList = fieldinfos[i].FieldType.GetInterface("IList", true);
@@ -78,8 +77,15 @@ namespace CommonLib.Extension
                     {
                         System.Collections.IDictionary dictionary =
                           (System.Collections.IDictionary)fieldinfos[i].GetValue(obj);
+                        // A dictionary copied above by reference is replaced by a new one of the
+                        // same type, as lists are.
+                        if (ReferenceEquals(dictionary, DTE))
+                        {
+                            dictionary = (IDictionary)Activator.CreateInstance(fieldinfos[i].FieldType, DTE);
+                            fieldinfos[i].SetValue(obj, dictionary);
+                        }
                         index = 0;
-                        foreach (System.Collections.DictionaryEntry item in DTE)
+                        foreach (System.Collections.DictionaryEntry item in (IDictionary)DTE)
                         {
                             // A null dictionary value throws here, unlike in the list branch,
                             // which checks for null.

@@ -270,15 +270,13 @@ namespace CommonLib.IO
          {
              try
              {
-                 // Only files directly in Dir are deleted, so Directory.Delete fails if any
-                 // subfolder is left.
                  var files = GetAllFilesInDirectory(Dir, "*.*");
                  foreach (var fileInfo in files)
                  {
                      File.Delete(fileInfo.FullName);
                  }
 
-                 Directory.Delete(Dir);
+                 Directory.Delete(Dir, true);
 
              }
              catch (System.Exception e)

@@ -410,9 +410,7 @@ namespace CommonLib.IO
                     NPOI.HSSF.UserModel.HSSFOptimiser.OptimiseCellStyles((NPOI.HSSF.UserModel.HSSFWorkbook)workbook);
                 }
 
-                // OpenWrite does not truncate, so if the new workbook is smaller than the old
-                // file, leftover bytes remain at the end.
-                using (FileStream fs = File.OpenWrite(xlsFileName))
+                using (FileStream fs = File.Create(xlsFileName))
                 {
                     workbook.Write(fs);//向打开的这个xls文件中写入数据
                     fs.Close();

@@ -51,12 +51,11 @@ namespace CommonLib.IO
         #region IDisposable 成员
        
         /// <summary>
-        /// The explicit interface version does nothing, so disposing through IDisposable leaves the
-        /// base watcher running.
+        /// Disposing through IDisposable disposes the base watcher, which stops it.
         /// </summary>
         void IDisposable.Dispose()
         {
-
+            this.Dispose();
         }
 
         #endregion

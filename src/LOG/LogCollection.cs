@@ -286,9 +286,7 @@ namespace CommonLib.LOG
                     // Throws KeyNotFoundException if no message of that level has been added yet.
                     m_LogRingList = this.classifiedLogRingList[(LogLevel)type];
                 }
-                // index == Count passes this check. Get then wraps it modulo Count, so it returns
-                // the oldest element.
-                if (index < 0 || index > m_LogRingList.Count)
+                if (index < 0 || index >= m_LogRingList.Count)
                 {
                     throw new System.ArgumentOutOfRangeException();
                 }
@@ -299,8 +297,9 @@ namespace CommonLib.LOG
         {
             lock (this.logRingList)
             {
-                foreach (var ele in this.logRingList)
+                for (int i = 0; i < this.logRingList.Count; i++)
                 {
+                    var ele = this.logRingList.Get(i);
                     stream.WriteLine("{0},{1},{2}", ele.Number.ToString(), ele.TimeStamp.ToString("yyyy/MM/dd HH:mm:ss.fff"), ele.Message);
                 }
             }

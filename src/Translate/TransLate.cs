@@ -52,9 +52,8 @@ namespace CommonLib.Translate
         ~Translate()
         {
             if (bEdited) {                 
-                string str = JsonConvert.SerializeObject(DicTranslate);
-                // Puts one entry per line; commas inside keys or values also get a line break.
-                str=str.Replace(",", ",\r\n");
+                // Indented puts one entry per line.
+                string str = JsonConvert.SerializeObject(DicTranslate, Formatting.Indented);
                 File.WriteAllText(strDicName, str);
             }
         }

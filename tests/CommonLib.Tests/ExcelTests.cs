@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using CommonLib.IO;
 using NPOI.SS.UserModel;
@@ -70,6 +71,35 @@ namespace CommonLib.Tests
 
                 Assert.False(ExcelFileHelper.ExcelToDataTable(new DataTable(), file, "Missing"));
                 Assert.False(ExcelFileHelper.ExcelToDataTable(new DataTable(), "missing" + file, "First"));
+            }
+        }
+
+        [Fact]
+        public void ExportOverALargerWorkbookLeavesOnlyTheNewOne()
+        {
+            using (new TempFolder())
+            {
+                var log = new DataTable();
+                log.Columns.Add("V", typeof(double));
+                for (int i = 1; i <= 200; i++)
+                {
+                    log.Rows.Add(Math.PI * i);
+                }
+                log.ExportToExcel("Log", "log.xlsx");
+                foreach (DataRow row in log.Rows)
+                {
+                    row[0] = 1.0;
+                }
+                log.ExportToExcel("Log", "log.xlsx");
+
+                // ZipArchive finds its index from the end of the file, as spreadsheet programs do.
+                using (var zip = new ZipArchive(File.OpenRead("log.xlsx")))
+                using (var reader = new StreamReader(zip.GetEntry("xl/worksheets/sheet1.xml").Open()))
+                {
+                    string sheet = reader.ReadToEnd();
+                    Assert.Contains("<v>1</v>", sheet);
+                    Assert.DoesNotContain("<v>3.14", sheet);
+                }
             }
         }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
 using CommonLib.Extension;
 using CommonLib.IO;
 using Xunit;
@@ -36,8 +37,8 @@ namespace CommonLib.Tests
                 Assert.True(Directory.Exists(Path.Combine(temp.Path, "made", "one")));
                 Assert.True(Directory.Exists(Path.Combine(temp.Path, "made", "two")));
 
-                Assert.True(CommonFile.ForceDeleteDirctory(Path.Combine("copy", "deep", "sub")));
-                Assert.False(Directory.Exists(Path.Combine("copy", "deep", "sub")));
+                Assert.Equal(0, Dialogs.Answer(DialogResult.OK, () => Assert.True(CommonFile.ForceDeleteDirctory(Path.Combine("copy", "deep")))));
+                Assert.False(Directory.Exists(Path.Combine("copy", "deep")));
 
                 Directory.CreateDirectory(Path.Combine("mtp", "M1"));
                 File.WriteAllText(Path.Combine("mtp", "M1", "r1.Recipe"), "");
@@ -69,6 +70,8 @@ namespace CommonLib.Tests
                     Assert.True(seen.WaitOne(10000));
                     Thread.Sleep(500);
                 }
+                File.WriteAllText("late.csv", "x");
+                Thread.Sleep(1000);
                 Assert.Equal(new[] { "new.csv" }, created);
                 Assert.ThrowsAny<Exception>(() => new MyFileSystemWatchcher(Path.Combine(temp.Path, "missing"), "*.*"));
             }
@@ -78,7 +81,7 @@ namespace CommonLib.Tests
         {
             var translate = new Translate.Translate();
             results.Add(translate.GetTranslate("开始"));
-            results.Add(translate.GetTranslate("新词"));
+            results.Add(translate.GetTranslate("Gamma, fine"));
         }
 
         [Fact]
@@ -92,9 +95,9 @@ namespace CommonLib.Tests
                 GC.Collect();
                 GC.WaitForPendingFinalizers();
 
-                Assert.Equal(new[] { "Start", "新词" }, results);
+                Assert.Equal(new[] { "Start", "Gamma, fine" }, results);
                 var saved = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText("TranslateDic.json"));
-                Assert.Equal(new Dictionary<string, string> { { "开始", "Start" }, { "新词", "新词" } }, saved);
+                Assert.Equal(new Dictionary<string, string> { { "开始", "Start" }, { "Gamma, fine", "Gamma, fine" } }, saved);
             }
         }
 
@@ -108,9 +111,12 @@ namespace CommonLib.Tests
         {
             public int Number;
             public string Text;
+            public string Unset;
             public Part Main;
             public Part[] Array;
             public List<Part> List;
+            public Dictionary<string, Part> Dictionary;
+            public System.Collections.Hashtable Table;
         }
 
         [Fact]
@@ -123,7 +129,10 @@ namespace CommonLib.Tests
                 Main = new Part { Name = "m" },
                 Array = new[] { new Part { Name = "a" } },
                 List = new List<Part> { new Part { Name = "l1" }, new Part { Name = "l2" } },
+                Dictionary = new Dictionary<string, Part> { { "d1", new Part { Name = "v1" } }, { "d2", new Part { Name = "v2" } } },
+                Table = new System.Collections.Hashtable { { "t", new Part { Name = "h" } } },
             };
+            var sourceValues = src.Dictionary.Values.ToArray();
 
             Holder copy = src.Clone();
 
@@ -135,6 +144,13 @@ namespace CommonLib.Tests
             Assert.Equal("a", copy.Array[0].Name);
             Assert.Equal(new[] { "l1", "l2" }, copy.List.Select(p => p.Name));
             Assert.NotSame(src.List[1], copy.List[1]);
+            Assert.Null(copy.Unset);
+            Assert.NotSame(src.Dictionary, copy.Dictionary);
+            Assert.Equal(new[] { "v1", "v2" }, copy.Dictionary.Values.Select(p => p.Name));
+            Assert.Empty(copy.Dictionary.Values.Intersect(sourceValues));
+            Assert.Equal(sourceValues, src.Dictionary.Values);
+            Assert.NotSame(src.Table["t"], copy.Table["t"]);
+            Assert.Equal("h", ((Part)copy.Table["t"]).Name);
 
             IList<Part> list = new List<Part> { new Part { Name = "x" } };
             IList<Part> cloned = Extension.Extension.Clone(list);

@@ -55,6 +55,7 @@ namespace CommonLib.Tests
             Assert.Equal(5u, logs.ElementCount);
             Assert.Equal(new[] { "ring 2", "ring 3", "ring 4" }, Enumerable.Range(0, 3).Select(i => logs.Fetch(-1, i).Message));
             Assert.Equal("ring 4", logs.Fetch((int)LogLevel.Trace, 2).Message);
+            Assert.Throws<ArgumentOutOfRangeException>(() => logs.Fetch(-1, 3));
         }
 
         [Fact]
@@ -80,11 +81,13 @@ namespace CommonLib.Tests
         }
 
         [Fact]
-        public void WriteToStreamWritesNumberTimeAndMessage()
+        public void WriteToStreamWritesNumberTimeAndMessageOldestFirst()
         {
-            var logs = new LogCollection(10);
-            logs.Add(LogLevel.Trace, "first");
-            logs.Add(LogLevel.Error, "second");
+            var logs = new LogCollection(4);
+            for (int i = 0; i < 7; i++)
+            {
+                logs.Add(LogLevel.Trace, "m" + i);
+            }
             var stream = new MemoryStream();
             using (var writer = new StreamWriter(stream))
             {
@@ -92,9 +95,9 @@ namespace CommonLib.Tests
             }
             var lines = System.Text.Encoding.UTF8.GetString(stream.ToArray()).Trim().Split('\n').Select(l => l.TrimEnd('\r')).ToArray();
 
-            Assert.Equal(2, lines.Length);
-            Assert.Matches(@"^0,\d{4}/\d\d/\d\d \d\d:\d\d:\d\d\.\d{3},first$", lines[0]);
-            Assert.Matches(@"^1,.*,second$", lines[1]);
+            Assert.Equal(4, lines.Length);
+            Assert.Matches(@"^3,\d{4}/\d\d/\d\d \d\d:\d\d:\d\d\.\d{3},m3$", lines[0]);
+            Assert.Equal(new[] { "4,m4", "5,m5", "6,m6" }, lines.Skip(1).Select(l => l.Split(',')[0] + "," + l.Split(',')[2]));
         }
 
         [Fact]
