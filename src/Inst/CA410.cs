@@ -299,6 +299,7 @@ namespace CommonLib.Inst
                 else
                 {
                     rete = Encoding.ASCII.GetString(byteReceives, 0, totalRecv).Trim('\0');
+                    loop = false;
                 }
             }
             finally
@@ -946,6 +947,7 @@ namespace CommonLib.Inst
                     }
                     iCountRead++;
                 }
+                bread = true;
 
                 serPort.Write("IDO,1,1\r");
                 rete = ReadAll();

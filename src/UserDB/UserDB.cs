@@ -114,6 +114,7 @@ namespace CommonLib.UserDB
                             item["UserLevel"] = NewUserLevel;
                             item["Enabled"] = bEnalbed;
                             LogStorage.Logs.Add(LogLevel.Trace, UserName + "被修改");
+                            result = true;
                         }
                         else
                         {
@@ -156,6 +157,7 @@ namespace CommonLib.UserDB
                         {
                             dtUserInfo.Rows.Remove(item);
                             LogStorage.Logs.Add(LogLevel.Trace, UserName + "被删除");
+                            result = true;
                         }
                         else
                         {
@@ -204,12 +206,14 @@ namespace CommonLib.UserDB
       }
       public  bool UserAdd(string UserName, string Password, UserLevel NewUserLevel, bool bEnalbed = true)
         {
+            bool result = false;
             try
             {
 
                 if (CheckUserLevelOK(NewUserLevel))
                 {
                     AddNewRecord(UserName, Password, NewUserLevel, bEnalbed);
+                    result = true;
                 }
             }
             catch (Exception ex)
@@ -220,7 +224,7 @@ namespace CommonLib.UserDB
                 LogStorage.Logs.Add(LogLevel.Error, s);
             }
             
-            return true;
+            return result;
         }
 
         public event EventHandler LogOutEvent;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
@@ -44,10 +45,10 @@ namespace CommonLib.Tests
                 var db = new UserDB.UserDB(3600);
                 Assert.Equal(Level.FAE, db.UserNamePasswordIsValid("Admin", "123"));
 
-                db.UserAdd("Sys", "s1", Level.SystemAdmin);
-                db.UserAdd("Op", "o1", Level.OP);
-                db.UserModify("Sys", "s2", Level.FactoryAdmin);
-                db.UserRemove("Op");
+                Assert.True(db.UserAdd("Sys", "s1", Level.SystemAdmin));
+                Assert.True(db.UserAdd("Op", "o1", Level.OP));
+                Assert.True(db.UserModify("Sys", "s2", Level.FactoryAdmin));
+                Assert.True(db.UserRemove("Op"));
 
                 var again = new UserDB.UserDB(3600);
                 Assert.Equal(new[] { "Admin", "Sys" }, again.UserList);
@@ -63,7 +64,8 @@ namespace CommonLib.Tests
             using (new TempFolder())
             {
                 var db = new UserDB.UserDB(3600);
-                int shown = Dialogs.Answer(DialogResult.OK, () => db.UserAdd("Early", "e", Level.OP));
+                var results = new List<bool>();
+                int shown = Dialogs.Answer(DialogResult.OK, () => results.Add(db.UserAdd("Early", "e", Level.OP)));
                 Assert.Equal(1, shown);
                 Assert.Equal(new[] { "Admin" }, db.UserList);
 
@@ -74,13 +76,14 @@ namespace CommonLib.Tests
 
                 shown = Dialogs.Answer(DialogResult.OK, () =>
                 {
-                    db.UserAdd("Fac2", "f", Level.FactoryAdmin);
-                    db.UserAdd("Op", "x", Level.OP);
-                    db.UserModify("Admin", "new", Level.FAE);
-                    db.UserRemove("Admin");
-                    db.UserRemove("Ghost");
+                    results.Add(db.UserAdd("Fac2", "f", Level.FactoryAdmin));
+                    results.Add(db.UserAdd("Op", "x", Level.OP));
+                    results.Add(db.UserModify("Admin", "new", Level.FAE));
+                    results.Add(db.UserRemove("Admin"));
+                    results.Add(db.UserRemove("Ghost"));
                 });
                 Assert.Equal(5, shown);
+                Assert.Equal(new bool[6], results);
 
                 var again = new UserDB.UserDB(3600);
                 Assert.Equal(new[] { "Admin", "Fac", "Op" }, again.UserList);
