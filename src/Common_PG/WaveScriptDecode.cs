@@ -1044,9 +1044,9 @@ namespace CommonLib.Common_PG
 
 
         /// <summary>
-        /// Pins are deduplicated in first-seen order, and wave i is matched to the i-th distinct
-        /// pin. For the default ColorPIN 41,42,43,41,42,43 there are 3 distinct pins, and each one
-        /// fills slot j and slot j+3.
+        /// Pins are deduplicated in first-seen order, pin 0 is left out as the callers leave it out,
+        /// and wave i is matched to the i-th distinct pin. For the default ColorPIN
+        /// 41,42,43,41,42,43 there are 3 distinct pins, and each one fills slot j and slot j+3.
         /// </summary>
         private float[] GetRGBVoltage(List<List<WaveScript>> listWave,BalanceColor blanceColor)
         {
@@ -1060,6 +1060,7 @@ namespace CommonLib.Common_PG
 
             }
             this.RemoveDuplicateNO(ref noList);
+            noList.Remove(0);
 
             //开始从waveScriptList转换为波形低高脚本
 
@@ -1144,6 +1145,7 @@ namespace CommonLib.Common_PG
 
                 }
                 this.RemoveDuplicateNO(ref noList);
+                noList.Remove(0);
 
                 //开始从waveScriptList转换为波形低高脚本
 

@@ -78,8 +78,8 @@ namespace CommonLib.PatternFile
                     uint LoopCount = waveSlice.LoopCount;
                     float LoopSigTime = 0;
                     // The scan adds the times of the head, the child slices and the tail, then
-                    // stops at the first slice of any other type, and Index is left on the last
-                    // slice of the loop.
+                    // stops after the tail or at the first slice of any other type, and Index is
+                    // left on the last slice of the loop.
                     do
                     {
                         waveSlice = WaveSliceArray[Index];
@@ -93,6 +93,8 @@ namespace CommonLib.PatternFile
                         {
                             LoopSigTime += waveSlice.Time;
                             Index++;
+                            if (waveSlice.waveType == eWaveSliceType.WAVE_TAIL)
+                                break;
                         }
                     } while (Index < SliceCount);
                     Index--;
@@ -149,7 +151,12 @@ namespace CommonLib.PatternFile
                         listWaveSlice[i].waveType == eWaveSliceType.Wave_HEAD ||
                         listWaveSlice[i].waveType == eWaveSliceType.WAVE_TAIL)
                     {
-                        if (listWaveSlice[i].waveType == eWaveSliceType.Wave_HEAD)
+                        if (listWaveSlice[i].waveType == eWaveSliceType.Wave_HEAD && listWaveSlice[i].LoopCount != 0)
+                        {
+                            // A loop with a fixed count keeps it and counts among the other slices.
+                            leftTime += GetWaveSliceTime(listWaveSlice, ref i);
+                        }
+                        else if (listWaveSlice[i].waveType == eWaveSliceType.Wave_HEAD)
                         {
                             int headPos = i;
                             //按1个循环计算单次循环时间
@@ -821,11 +828,8 @@ namespace CommonLib.PatternFile
                 // written.
                 success = this.ValidCheck();
                 string FileName = strDirectory + "\\" + strFileName + ".JsonPattern";
-                string text = JsonConvert.SerializeObject(allListWaveSlice);
-                // Line breaks are added after every comma, including commas inside string values
-                // such as Comment.
-                text = text.Replace(",", ",\r\n");
-                text = text.Replace("[{", "[\r\n{");
+                // Indented puts one value a line and leaves string values as they are.
+                string text = JsonConvert.SerializeObject(allListWaveSlice, Formatting.Indented);
                 File.WriteAllText(FileName, text, Encoding.Default);
                 FileName = strDirectory + "\\" + strFileName + DicVoltageExt;
                 text = JsonConvert.SerializeObject(this.DicVoltage);

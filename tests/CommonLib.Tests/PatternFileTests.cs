@@ -162,6 +162,34 @@ namespace CommonLib.Tests
             }
         }
 
+        static List<WaveSlice> Loop(uint count, float childTime) => new List<WaveSlice>
+        {
+            new WaveSlice { waveType = WaveType.Wave_HEAD, LoopCount = count },
+            new WaveSlice { waveType = WaveType.WAVE_CHILD, voltage = 2, Time = childTime },
+            new WaveSlice { waveType = WaveType.WAVE_TAIL },
+        };
+
+        [Fact]
+        public void LoopsInARowAreTimedApartAndAFixedCountIsKept()
+        {
+            using (var temp = new TempFolder())
+            {
+                var file = NewAnyWave(temp);
+                var twoLoops = Loop(2, 1).Concat(Loop(3, 0.5f)).ToList();
+                int index = 0;
+                Assert.Equal(2f, file.GetWaveSliceTime(twoLoops, ref index));
+                Assert.Equal(2, index);
+                index = 3;
+                Assert.Equal(1.5f, file.GetWaveSliceTime(twoLoops, ref index));
+
+                var dc = new WaveSlice { waveType = WaveType.WAVE_DC, voltage = 1, Time = 1 };
+                var slices = new[] { dc }.Concat(Loop(2, 0.5f)).Concat(new[] { dc }).Concat(Loop(0, 0.25f)).Concat(new[] { dc }).ToList();
+                Assert.True(file.FixAutoCycle(slices, 10f));
+                Assert.Equal(2u, slices[1].LoopCount);
+                Assert.Equal(24u, slices[5].LoopCount);
+            }
+        }
+
         [Fact]
         public void AnyWavePinsCopySaveReloadAndCheck()
         {
@@ -169,6 +197,7 @@ namespace CommonLib.Tests
             {
                 var file = NewAnyWave(temp);
                 SetSlices(file, 0, new object[] { "直流", 1.5, 0, 0, 0 });
+                file.allListWaveSlice[0].listWaveSlice[0].Comment = "ramp up, 4 steps [{x}]";
                 file.PatternTable.Rows[0]["Inv"] = true;
                 file.UpdatePinInfo(0, file.PatternTable);
                 Assert.Equal(new[] { true, false, true }, file.allListWaveSlice.Select(p => p.Inv));
@@ -196,6 +225,7 @@ namespace CommonLib.Tests
                 var loaded = new PatternAnyWaveFile(Path.Combine(temp.Path, "Saved.JsonPattern"));
                 Assert.Equal(new[] { new object[] { "PG1", "VDD", true }, new object[] { "PG2", "VSS", true }, new object[] { "PG3", "VDD", true } }, Rows(loaded.PatternTable));
                 Assert.Equal(1.5f, loaded.allListWaveSlice[2].listWaveSlice[0].voltage);
+                Assert.Equal("ramp up, 4 steps [{x}]", loaded.allListWaveSlice[0].listWaveSlice[0].Comment);
                 Assert.Equal(7.5f, loaded.DicVoltage["VGH"]);
                 Assert.Equal(new[] { 0, 1.5, 2, 1.5 }, Trace(loaded.GetWaveScriptList(1, 2f)).SelectMany(p => p));
             }

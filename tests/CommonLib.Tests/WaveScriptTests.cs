@@ -140,6 +140,16 @@ namespace CommonLib.Tests
                 var decode = new WaveScriptDecode();
                 decode.setCurrentPatternDirectory(dir);
                 Assert.Equal(new[] { 4.1f, 4.2f, 4.3f, 41f, 42f, 43f }, decode.GetPatternRGBVoltage(file, BalanceColor.GREEN));
+
+                decode.SetRGBPin(new uint[] { 39, 38, 37, 0, 0, 0 });
+                decode.SetColorPinInfo(dir, new uint[] { 41, 42, 43, 0, 0, 0 });
+                Assert.Equal(0, Dialogs.Answer(DialogResult.OK, () =>
+                {
+                    WaveScriptDecode.GetPatternRGBVoltage(file, ref voltage);
+                    Assert.Equal(new[] { 3.9f, 3.8f, 3.7f, 0f, 0f, 0f }, voltage);
+                    WaveScriptDecode.GetPatternRGBVoltage(file, ref voltage, BalanceColor.RED);
+                }));
+                Assert.Equal(new[] { 4.1f, 4.2f, 4.3f, 0f, 0f, 0f }, voltage);
             }
         }
     }
