@@ -50,16 +50,15 @@ namespace CommonLib.Extension
                     System.Type IDList = fieldinfos[i].FieldType.GetInterface("IList", true);
                     System.Type DicList = fieldinfos[i].FieldType.GetInterface("IDictionary", true);
                     int index = 0;
+                    // A list or dictionary copied above by reference is replaced by a new one of
+                    // the same type, so the clones below go into the copy and not into the source.
+                    if ((IDList != null || DicList != null) && ReferenceEquals(fieldinfos[i].GetValue(obj), DTE))
+                    {
+                        fieldinfos[i].SetValue(obj, Activator.CreateInstance(fieldinfos[i].FieldType, DTE));
+                    }
                     if (IDList != null)
                     {
-                        // A list copied above by reference is replaced by a new list of the same
-                        // type, so the clones below go into the copy and not into the source.
                         IList listg = (IList)fieldinfos[i].GetValue(obj);
-                        if (ReferenceEquals(listg, DTE))
-                        {
-                            listg = (IList)Activator.CreateInstance(fieldinfos[i].FieldType, DTE);
-                            fieldinfos[i].SetValue(obj, listg);
-                        }
                         foreach (object v in DTE)
                         {
                             tType = v == null ? null : v.GetType().GetInterface("ICloneable", true);
@@ -77,13 +76,6 @@ namespace CommonLib.Extension
                     {
                         System.Collections.IDictionary dictionary =
                           (System.Collections.IDictionary)fieldinfos[i].GetValue(obj);
-                        // A dictionary copied above by reference is replaced by a new one of the
-                        // same type, as lists are.
-                        if (ReferenceEquals(dictionary, DTE))
-                        {
-                            dictionary = (IDictionary)Activator.CreateInstance(fieldinfos[i].FieldType, DTE);
-                            fieldinfos[i].SetValue(obj, dictionary);
-                        }
                         index = 0;
                         foreach (System.Collections.DictionaryEntry item in (IDictionary)DTE)
                         {

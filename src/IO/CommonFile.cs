@@ -270,12 +270,6 @@ namespace CommonLib.IO
          {
              try
              {
-                 var files = GetAllFilesInDirectory(Dir, "*.*");
-                 foreach (var fileInfo in files)
-                 {
-                     File.Delete(fileInfo.FullName);
-                 }
-
                  Directory.Delete(Dir, true);
 
              }
