@@ -79,9 +79,7 @@ namespace CommonLib.Extension
                         index = 0;
                         foreach (System.Collections.DictionaryEntry item in (IDictionary)DTE)
                         {
-                            // A null dictionary value throws here, unlike in the list branch,
-                            // which checks for null.
-                            tType = item.Value.GetType().GetInterface("ICloneable", true);
+                            tType = item.Value == null ? null : item.Value.GetType().GetInterface("ICloneable", true);
                             if (tType != null)
                             {
                                 System.ICloneable Clone = (System.ICloneable)item.Value;

@@ -22,6 +22,7 @@ namespace CommonLib.LOG
     public static class CLog4NetParser
     {
         static ILog m_Logger = null;
+        static bool bInitFailed = false;
         private static void InitLog4net()
         {
             try
@@ -48,6 +49,7 @@ namespace CommonLib.LOG
             catch (Exception ex)
             {
                 m_Logger = log4net.LogManager.GetLogger(MethodInfo.GetCurrentMethod().DeclaringType);
+                bInitFailed = true;
                 System.Windows.Forms.MessageBox.Show(ex.Message + "\n" + ex.StackTrace);
             }
         }
@@ -92,8 +94,8 @@ namespace CommonLib.LOG
                     m_Logger = log4net.LogManager.GetLogger(MethodInfo.GetCurrentMethod().DeclaringType);
                 }
                 // If error level is off, the logger is treated as unconfigured and the config file
-                // is loaded. This check runs on every access.
-                if (!m_Logger.IsErrorEnabled)
+                // is loaded, until a load has failed.
+                if (!m_Logger.IsErrorEnabled && !bInitFailed)
                 {
                     InitLog4net();
                 }

@@ -64,9 +64,12 @@ namespace CommonLib.LOG
             {
                 try
                 {
-                    if (!this.classifiedLogRingList.TryGetValue(type, out m_LogRingList))
+                    lock (this.logRingList)
                     {
-                        return 0;
+                        if (!this.classifiedLogRingList.TryGetValue(type, out m_LogRingList))
+                        {
+                            return 0;
+                        }
                     }
                 }
                 catch (KeyNotFoundException)
@@ -162,6 +165,7 @@ namespace CommonLib.LOG
                 watch.Start();
 
                 RingList<LogElement> m_LogRingList;
+                string error = null;
 
                 lock (this.logRingList)
                 {
@@ -174,17 +178,27 @@ namespace CommonLib.LOG
                             string outString = string.Format("[{0}],[{1}],[{2}]", level, tid, message);
                             if (!bInitError)
                             {
-
-                                if (level == LogLevel.SECURIT)
+                                try
                                 {
-                                    System.IO.File.AppendAllText(SecuritLogPath, outString + "\n");
-                                    // SECURIT messages go only to their own file. This return
-                                    // skips the ring buffers, the counter and the EventAdd event.
-                                    return;
+                                    if (level == LogLevel.SECURIT)
+                                    {
+                                        System.IO.File.AppendAllText(SecuritLogPath, outString + "\n");
+                                        // SECURIT messages go only to their own file. This return
+                                        // skips the ring buffers, the counter and the EventAdd event.
+                                        return;
+                                    }
+                                    else
+                                    {
+                                        CLog4NetParser.WriteLine(outString);
+                                    }
                                 }
-                                else
+                                catch (System.Exception e)
                                 {
-                                    CLog4NetParser.WriteLine(outString);
+                                    // After one failure, file logging stops for good, but messages
+                                    // are still stored in the rings, this one too. The box waits
+                                    // until the lock is released.
+                                    bInitError = true;
+                                    error = e.Message + e.StackTrace + message;
                                 }
                             }
 
@@ -217,8 +231,6 @@ namespace CommonLib.LOG
                         }
                         catch (System.Exception e)
                         {
-                            // After one failure, file logging stops for good, but messages are
-                            // still stored in the rings.
                             bInitError = true;
                             System.Windows.Forms.MessageBox.Show(e.Message + e.StackTrace + message);
                         }
@@ -233,6 +245,10 @@ namespace CommonLib.LOG
                         // that logs again on another thread and waits for it will deadlock.
                         m_EventAdd.Invoke(this, logElement);
                     }
+                }
+                if (error != null)
+                {
+                    System.Windows.Forms.MessageBox.Show(error);
                 }
             }
             else
@@ -332,8 +348,8 @@ namespace CommonLib.LOG
     }
 
     /// <summary>
-    /// A fixed-size ring built on List. Once full, the oldest slot is overwritten. MaxSize must be
-    /// set before the first Add, because the modulo uses Capacity.
+    /// A fixed-size ring built on List. Once full, the oldest slot is overwritten. Setting MaxSize
+    /// keeps the newest items that fit, in order.
     /// </summary>
     public class RingList<T> : System.Collections.Generic.List<T>
     {
@@ -343,7 +359,21 @@ namespace CommonLib.LOG
         public int MaxSize
         {
             get { return this.Capacity; }
-            set { this.Capacity = value; }
+            set
+            {
+                var items = new List<T>();
+                for (int i = 0; i < this.Count; i++)
+                {
+                    items.Add(Get(i));
+                }
+                base.Clear();
+                this.first = this.last = this.validSize = 0;
+                this.Capacity = value;
+                foreach (var item in items.Skip(Math.Max(0, items.Count - value)))
+                {
+                    Add(item);
+                }
+            }
         }
         public void Add(T item)
         {

@@ -19,9 +19,8 @@ namespace CommonLib.LOG
         {
             InitializeComponent();
 
-            // DesignMode is still false inside the constructor, so this block also runs in the
-            // designer.
-            if (!DesignMode)
+            // DesignMode is still false inside the constructor, so the designer is detected here.
+            if (!IsInDesignMode())
             {
                 this.Columns.Clear();
                 this.Columns.Add("No", "No");
@@ -55,7 +54,11 @@ namespace CommonLib.LOG
                     this.viewTimer.Start();
                 }
                 else
+                {
                     this.viewTimer.Stop();
+                    // No rows are left to ask the missing collection for.
+                    RowCount = 0;
+                }
             }
         }
         public int Level

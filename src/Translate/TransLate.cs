@@ -12,6 +12,7 @@ namespace CommonLib.Translate
     public class Translate
     {
         private bool bEdited = false;
+        private bool bLoadFailed = false;
         public string strDicName { get; set; } = "TranslateDic.json";
       
         // 单词的中英文映射字典
@@ -23,12 +24,14 @@ namespace CommonLib.Translate
                 if (File.Exists(strDicName))
                 {
                     string strTrans = File.ReadAllText(strDicName);
-                    DicTranslate = JsonConvert.DeserializeObject<Dictionary<string, string>>(strTrans);
+                    DicTranslate = JsonConvert.DeserializeObject<Dictionary<string, string>>(strTrans) ?? DicTranslate;
                 }
             }
             catch(Exception ex)
             {
-                // An unreadable file leaves the table empty instead of failing construction.
+                // An unreadable file leaves the table empty instead of failing construction, and
+                // is not overwritten.
+                bLoadFailed = true;
                 LOG.LogStorage.Logs.Add(CommonLib.LOG.LogLevel.Error,ex.Message + ex.StackTrace);
             }
         }
@@ -45,16 +48,30 @@ namespace CommonLib.Translate
                     strDst = strSrc;
                     DicTranslate.Add(strSrc, strDst);
                     bEdited = true;
+                    Save();
                 }
             }
             return strDst;
         }
-        ~Translate()
+        // New words are saved as they are added, so none wait for the finalizer.
+        private void Save()
         {
-            if (bEdited) {                 
+            if (bLoadFailed) return;
+            try
+            {
                 // Indented puts one entry per line.
                 string str = JsonConvert.SerializeObject(DicTranslate, Formatting.Indented);
                 File.WriteAllText(strDicName, str);
+            }
+            catch (Exception ex)
+            {
+                LOG.LogStorage.Logs.Add(CommonLib.LOG.LogLevel.Error, ex.Message + ex.StackTrace);
+            }
+        }
+        ~Translate()
+        {
+            if (bEdited) {                 
+                Save();
             }
         }
     }

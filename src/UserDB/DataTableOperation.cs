@@ -72,7 +72,11 @@ namespace CommonLib.UserDB
                 if (dView.SelectedRows != null)
                     foreach (DataGridViewRow item in dView.SelectedRows)
                     {
-                        dt.Rows.RemoveAt(item.Index);
+                        // The grid's order may differ from the table's, and the new-row
+                        // placeholder has no row.
+                        DataRowView view = item.DataBoundItem as DataRowView;
+                        if (view != null)
+                            dt.Rows.Remove(view.Row);
                     }
             }
             catch (Exception ex)

@@ -91,6 +91,7 @@ namespace CommonLib.UserDB
             catch (Exception ex)
             {
                 LogStorage.Logs.Add(LogLevel.Error, "Write User Info", ex.Message, ex.StackTrace);
+                throw;
             }
         }
       public bool UserModify(string UserName,string Password, UserLevel NewUserLevel, bool bEnalbed =true)
@@ -132,6 +133,7 @@ namespace CommonLib.UserDB
             }
             catch (Exception ex)
             {
+                result = false;
                 string s = ex.Message;
                 MessageBox.Show(s, "提示", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                 s += ex.StackTrace;
@@ -175,6 +177,7 @@ namespace CommonLib.UserDB
             }
             catch (Exception ex)
             {
+                result = false;
                 string s = ex.Message;
                 MessageBox.Show(s, "提示", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                 s += ex.StackTrace;
@@ -231,6 +234,7 @@ namespace CommonLib.UserDB
         Thread AutoLogout;
         private void EnAutoLogout()
         {
+            if (AutoLogout != null && AutoLogout.IsAlive) return; // 一个登出线程服务每次登录
             ManIO.GetIdleTime(); // 输入过滤器装在登录的界面线程上
             AutoLogout = new Thread(() =>
             {

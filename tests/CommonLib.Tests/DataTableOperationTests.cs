@@ -58,6 +58,12 @@ namespace CommonLib.Tests
 
                 DataTableOperation.DataTableSortIndex(grid);
                 Assert.Equal(new[] { 1, 2 }, dt.Rows.Cast<DataRow>().Select(r => (int)r["No."]));
+
+                grid.Sort(grid.Columns["Name"], System.ComponentModel.ListSortDirection.Descending);
+                grid.ClearSelection();
+                grid.Rows[0].Selected = true;
+                DataTableOperation.DeleteSelectDataRow(grid);
+                Assert.Equal(new[] { "b" }, Names(dt));
             }
         }
 

@@ -92,12 +92,35 @@ namespace CommonLib.Tests
                 File.WriteAllText("TranslateDic.json", "{\"开始\":\"Start\"}");
                 var results = new List<string>();
                 TranslateWords(results);
+                string before = File.ReadAllText("TranslateDic.json");
                 GC.Collect();
                 GC.WaitForPendingFinalizers();
 
                 Assert.Equal(new[] { "Start", "Gamma, fine" }, results);
+                var expected = new Dictionary<string, string> { { "开始", "Start" }, { "Gamma, fine", "Gamma, fine" } };
+                Assert.Equal(expected, Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, string>>(before));
                 var saved = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText("TranslateDic.json"));
-                Assert.Equal(new Dictionary<string, string> { { "开始", "Start" }, { "Gamma, fine", "Gamma, fine" } }, saved);
+                Assert.Equal(expected, saved);
+            }
+        }
+
+        [Fact]
+        public void TranslateKeepsAnUnreadableFileAndTakesAnEmptyOne()
+        {
+            using (new TempFolder())
+            {
+                var results = new List<string>();
+                File.WriteAllText("TranslateDic.json", "{\"开始\":");
+                TranslateWords(results);
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+                Assert.Equal("{\"开始\":", File.ReadAllText("TranslateDic.json"));
+
+                File.WriteAllText("TranslateDic.json", "null");
+                TranslateWords(results);
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+                Assert.Equal(new[] { "开始", "Gamma, fine", "开始", "Gamma, fine" }, results);
             }
         }
 
@@ -130,7 +153,7 @@ namespace CommonLib.Tests
                 Array = new[] { new Part { Name = "a" } },
                 List = new List<Part> { new Part { Name = "l1" }, new Part { Name = "l2" } },
                 Dictionary = new Dictionary<string, Part> { { "d1", new Part { Name = "v1" } }, { "d2", new Part { Name = "v2" } } },
-                Table = new System.Collections.Hashtable { { "t", new Part { Name = "h" } } },
+                Table = new System.Collections.Hashtable { { "t", new Part { Name = "h" } }, { "n", null } },
             };
             var sourceValues = src.Dictionary.Values.ToArray();
 
@@ -151,6 +174,7 @@ namespace CommonLib.Tests
             Assert.Equal(sourceValues, src.Dictionary.Values);
             Assert.NotSame(src.Table["t"], copy.Table["t"]);
             Assert.Equal("h", ((Part)copy.Table["t"]).Name);
+            Assert.Null(copy.Table["n"]);
 
             IList<Part> list = new List<Part> { new Part { Name = "x" } };
             IList<Part> cloned = Extension.Extension.Clone(list);

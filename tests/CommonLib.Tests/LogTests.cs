@@ -59,6 +59,41 @@ namespace CommonLib.Tests
         }
 
         [Fact]
+        public void ResizedRingKeepsTheNewestInOrder()
+        {
+            var logs = new LogCollection(3);
+            for (int i = 0; i < 5; i++)
+            {
+                logs.Add(LogLevel.Trace, "ring " + i);
+            }
+
+            logs.MaxSize = 2;
+            Assert.Equal(new[] { "ring 3", "ring 4" }, Enumerable.Range(0, 2).Select(i => logs.Fetch(-1, i).Message));
+            logs.MaxSize = 4;
+            logs.Add(LogLevel.Trace, "ring 5");
+            Assert.Equal(new[] { "ring 3", "ring 4", "ring 5" }, Enumerable.Range(0, 3).Select(i => logs.Fetch((int)LogLevel.Trace, i).Message));
+        }
+
+        [Fact]
+        public void FailedFileWriteKeepsTheMessageAndLetsOtherThreadsLog()
+        {
+            var logs = new LogCollection(5);
+            logs.SecuritLogPath = Path.GetTempPath();
+            bool otherLogged = false;
+
+            int shown = Dialogs.Answer(System.Windows.Forms.DialogResult.OK, () => logs.Add(LogLevel.SECURIT, "not written"), form =>
+            {
+                var other = new System.Threading.Thread(() => logs.Add(LogLevel.Trace, "other thread"));
+                other.Start();
+                otherLogged = other.Join(2000);
+            });
+
+            Assert.Equal(1, shown);
+            Assert.True(otherLogged);
+            Assert.Equal(new[] { "not written", "other thread" }, Enumerable.Range(0, 2).Select(i => logs.Fetch(-1, i).Message));
+        }
+
+        [Fact]
         public void EventAddHandlerAddedTwiceIsCalledOnce()
         {
             int calls = 0;

@@ -93,6 +93,30 @@ namespace CommonLib.Tests
         }
 
         [Fact]
+        public void ChangeThatCannotBeWrittenIsReportedAsFailed()
+        {
+            using (new TempFolder())
+            {
+                var db = new UserDB.UserDB(3600);
+                db.UserNamePasswordIsValid("Admin", "123");
+                Assert.True(db.UserAdd("Op", "o", Level.OP));
+                File.Delete("UserInfo.xml");
+                Directory.CreateDirectory("UserInfo.xml");
+                var results = new List<bool>();
+
+                int shown = Dialogs.Answer(DialogResult.OK, () =>
+                {
+                    results.Add(db.UserAdd("New", "n", Level.OP));
+                    results.Add(db.UserModify("Op", "x", Level.OP));
+                    results.Add(db.UserRemove("Op"));
+                });
+
+                Assert.Equal(3, shown);
+                Assert.Equal(new bool[3], results);
+            }
+        }
+
+        [Fact]
         public void LoginWithoutInputLogsOutAfterTheIdleTime()
         {
             using (new TempFolder())

@@ -57,6 +57,9 @@ namespace CommonLib.Tests
                 Assert.Equal(1, view.RowCount);
                 Assert.Equal("broken", view[3, 0].Value);
                 Assert.Equal(Color.White, view[3, 0].Style.BackColor);
+
+                view.Logs = null;
+                Assert.Equal(0, view.RowCount);
             }
         }
 
