@@ -105,8 +105,8 @@ namespace CommonLib.IO
                      String strSrcFile = di.FullName;
                      String strDistFile = Path.Combine(DestPath, di.Name);
                      // Recurses into subfolders; a destination inside the source would keep
-                     // finding itself.
-                     DirectoryCopy(strSrcFile, strDistFile, bOverWrite);
+                     // finding itself. A failure inside a subfolder fails the whole copy.
+                     if (!DirectoryCopy(strSrcFile, strDistFile, bOverWrite)) return bResult;
                  }
 
                  bResult = true;

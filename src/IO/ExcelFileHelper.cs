@@ -97,13 +97,13 @@ namespace CommonLib.IO
                     stream.Close();
 
                     IFormulaEvaluator evaluator=null;
-                    // The formula evaluator is picked from the file name, so "a.xlsx" gets XSSF
-                    // and "a.xls" gets HSSF; any other name throws and is logged.
-                    if (fileName.IndexOf(".xlsx") > 0)
+                    // The formula evaluator is picked from the file name, in any case, so "a.xlsx"
+                    // gets XSSF and "a.xls" gets HSSF; any other name throws and is logged.
+                    if (fileName.IndexOf(".xlsx", StringComparison.OrdinalIgnoreCase) > 0)
                     {
                         evaluator = new XSSFFormulaEvaluator(workbook);
                     }
-                    else if (fileName.IndexOf(".xls") > 0)
+                    else if (fileName.IndexOf(".xls", StringComparison.OrdinalIgnoreCase) > 0)
                     {
                         evaluator = new HSSFFormulaEvaluator(workbook);
                     }
@@ -170,8 +170,8 @@ namespace CommonLib.IO
             {
                 if (headerRow.GetCell(j) != null)
                 {
-                    // StringCellValue throws on a numeric header cell.
-                    string colName = headerRow.GetCell(j).StringCellValue;
+                    // A numeric or formula header cell gives its shown text.
+                    string colName = new DataFormatter().FormatCellValue(headerRow.GetCell(j), evaluator);
                     if (colName == null)
                         colName = string.Format("F{0}", j + 1);
 
@@ -281,11 +281,11 @@ namespace CommonLib.IO
             string name = fileStream.Name;
             // Same ordering as in the reader: ".xlsx" must be tested first because it also
             // contains ".xls".
-            if (name.IndexOf(".xlsx") > 0)
+            if (name.IndexOf(".xlsx", StringComparison.OrdinalIgnoreCase) > 0)
             {
                wk = new XSSFWorkbook(); //excel2007
             }
-            else if (name.IndexOf(".xls") > 0)
+            else if (name.IndexOf(".xls", StringComparison.OrdinalIgnoreCase) > 0)
             {
                wk = new HSSFWorkbook();   //excel 2003
             }
@@ -304,7 +304,8 @@ namespace CommonLib.IO
         /// <param name="data">DataTable</param>
         /// <param name="sheetName">SheetName &lt;= 31</param>
         /// <param name="xlsFileName">Excel文件名</param>
-        public static void ExportToExcel(this DataTable data, string sheetName, string xlsFileName)
+        /// <returns>false when the export failed</returns>
+        public static bool ExportToExcel(this DataTable data, string sheetName, string xlsFileName)
         {           
             try
             {
@@ -331,8 +332,8 @@ namespace CommonLib.IO
                     else
                        workbook = CreateEmptyWorkBook(fs);
 
-                    // An existing sheet with this name is reused, and the rows written below
-                    // overwrite its rows from the top.
+                    // An existing sheet with this name is reused: the rows written below
+                    // overwrite its rows from the top, and its rows past them are removed.
                     sheet = workbook.GetSheet(sheetName);
                     if (sheet==null)
                     {
@@ -401,6 +402,11 @@ namespace CommonLib.IO
                     }
                 }
 
+                for (int oldRow = sheet.LastRowNum; oldRow > data.Rows.Count; oldRow--)
+                {
+                    if (sheet.GetRow(oldRow) != null) sheet.RemoveRow(sheet.GetRow(oldRow));
+                }
+
                 dateTimeStyle = null;
                 timespanStyle = null;
 
@@ -423,10 +429,12 @@ namespace CommonLib.IO
             catch (Exception e)
             {
                 LogStorage.Logs.Add(LogLevel.Error, xlsFileName + "\n" + e.Message + "\n" + e.StackTrace);
+                return false;
             }
             finally
             {
             }
+            return true;
         }
 
         /// <summary>
@@ -435,11 +443,13 @@ namespace CommonLib.IO
         /// <param name="dtData">数据</param>
         /// <param name="filePath">csv文档路径</param>
         /// <param name="isAppend">是否续接</param>
-        public static void ExportToCsv(DataTable dtData, string filePath, bool isAppend)
+        /// <returns>false when the export failed</returns>
+        public static bool ExportToCsv(DataTable dtData, string filePath, bool isAppend)
         {
+            FileStream fs = null;
+            StreamWriter sw = null;
             try
             {
-                FileStream fs = null;
                 bool isHead = false;
                 if (isAppend)
                 {
@@ -457,14 +467,14 @@ namespace CommonLib.IO
                     fs = new System.IO.FileStream(filePath, System.IO.FileMode.Create, System.IO.FileAccess.Write);
                 }
 
-                StreamWriter sw = new StreamWriter(fs, System.Text.Encoding.Default);
+                sw = new StreamWriter(fs, System.Text.Encoding.Default);
                 sw.BaseStream.Seek(0, SeekOrigin.End);
 
                 string data = "";
 
                 for (int i = 0; i < dtData.Columns.Count; i++)
                 {
-                    data = data + dtData.Columns[i].ColumnName + ",";
+                    data = data + CsvField(dtData.Columns[i].ColumnName) + ",";
                 }
 
                 if (isAppend)
@@ -484,19 +494,19 @@ namespace CommonLib.IO
                         {
                             // Values in this column are wrapped in brackets, which CsvToDataTable
                             // strips off again when it reads them.
-                            data1 += "[" + r[i] + "],";
+                            data1 += CsvField("[" + r[i] + "]") + ",";
                         }
                         else
                         {
                             if (dtData.Columns[i].DataType.Name == "DateTime")
                             {
                                 // Dates use a fixed pattern that CsvToDataTable parses back with
-                                // ParseExact.
-                                data1 += Convert.ToDateTime(r[i]).ToString("yyyy-MM-dd-HH:mm:ss") + ",";
+                                // ParseExact; an empty date stays empty.
+                                data1 += (r[i] == DBNull.Value ? "" : Convert.ToDateTime(r[i]).ToString("yyyy-MM-dd-HH:mm:ss")) + ",";
                             }
                             else
                             {
-                                data1 += r[i] + ",";
+                                data1 += CsvField(r[i]) + ",";
                             }
                         }
                     }
@@ -513,17 +523,17 @@ namespace CommonLib.IO
                         {
                             if (dtData.Columns[i].ColumnName == "平台编号")//ColumnName
                             {
-                                data1 += "[" + r[i] + "],";
+                                data1 += CsvField("[" + r[i] + "]") + ",";
                             }
                             else//string int datetime 
                             {
                                 if (dtData.Columns[i].DataType.Name == "DateTime")
                                 {
-                                    data1 += Convert.ToDateTime(r[i]).ToString("yyyy-MM-dd-HH:mm:ss") + ",";
+                                    data1 += (r[i] == DBNull.Value ? "" : Convert.ToDateTime(r[i]).ToString("yyyy-MM-dd-HH:mm:ss")) + ",";
                                 }
                                 else
                                 {
-                                    data1 += r[i] + ",";
+                                    data1 += CsvField(r[i]) + ",";
                                 }
                             }
                         }
@@ -538,7 +548,23 @@ namespace CommonLib.IO
             catch (Exception e)
             {
                 LogStorage.Logs.Add(LogLevel.Error, filePath + "\n" + e.Message + "\n" + e.StackTrace);
+                return false;
             }
+            finally
+            {
+                sw?.Close();
+                fs?.Close();
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// A value with a comma, a quote or a line break is quoted, with its quotes doubled.
+        /// </summary>
+        static private string CsvField(object value)
+        {
+            string text = value.ToString();
+            return text.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0 ? text : "\"" + text.Replace("\"", "\"\"") + "\"";
         }
 
         /// <summary>
@@ -546,29 +572,32 @@ namespace CommonLib.IO
         /// </summary>
         /// <param name="filePath">csv文档路径</param>
         /// <param name="dtData">存放数据的DataTable</param>
-        public static void CsvToDataTable(string filePath, DataTable dtData)
+        /// <returns>false when the file is missing or a line could not be read</returns>
+        public static bool CsvToDataTable(string filePath, DataTable dtData)
         {
             try
             {
                 if (!File.Exists(filePath))
-                    return;
+                    return false;
 
-                using (StreamReader sr = new System.IO.StreamReader(filePath, System.Text.Encoding.Default))
+                // Quoted values, as ExportToCsv writes them, may hold commas, quotes and line breaks.
+                using (var sr = new Microsoft.VisualBasic.FileIO.TextFieldParser(filePath, System.Text.Encoding.Default))
                 {
-                    string tmpLine;
+                    sr.SetDelimiters(",");
+                    sr.TrimWhiteSpace = false;
                     int rowIndex = 0;
                     DataRow aRow = null;
-                    while ((tmpLine = sr.ReadLine()) != null)
+                    while (!sr.EndOfData)
                     {
-                        if (tmpLine.Trim() == "") continue;
-                        string[] tmpStr = tmpLine.Trim().Split(',');
+                        string[] tmpStr = sr.ReadFields();
                         // Columns are taken from the first line only when the table has none yet;
-                        // the last field is skipped because lines are expected to end in a comma.
+                        // an empty last field is skipped, for lines that end in a comma.
                         if (dtData.Columns.Count == 0 && rowIndex == 0)
                         {
-                            for (int i = 0; i < tmpStr.Length - 1; i++)//最后一项多一个逗号
+                            for (int i = 0; i < tmpStr.Length; i++)
                             {
-                                dtData.Columns.Add(tmpStr[i]);
+                                if (i < tmpStr.Length - 1 || tmpStr[i] != "")//最后一项多一个逗号时不算
+                                    dtData.Columns.Add(tmpStr[i]);
                             }
                         }
                         // The first line is taken as the header and never loaded as data.
@@ -584,7 +613,7 @@ namespace CommonLib.IO
                                 else if (dtData.Columns[i].DataType.Name == "String")
                                     aRow[i] = tmpStr[i];
                                 else if (dtData.Columns[i].DataType.Name == "DateTime")
-                                    aRow[i] = DateTime.ParseExact(tmpStr[i], "yyyy-MM-dd-HH:mm:ss", CultureInfo.CurrentCulture);
+                                    aRow[i] = tmpStr[i] == "" ? (object)DBNull.Value : DateTime.ParseExact(tmpStr[i], "yyyy-MM-dd-HH:mm:ss", CultureInfo.CurrentCulture);
                                 else if (dtData.Columns[i].DataType.Name == "Boolean")
                                     aRow[i] = Convert.ToBoolean(tmpStr[i]);
 
@@ -603,10 +632,11 @@ namespace CommonLib.IO
             }
             catch (Exception e)
             {
-                // Parse errors are only logged, so the rows read before the bad line stay in the
-                // table.
+                // The rows read before the bad line stay in the table, and false is returned.
                 LogStorage.Logs.Add(LogLevel.Error, filePath + "\n" + e.Message + "\n" + e.StackTrace);
+                return false;
             }
+            return true;
         }
     }
    

@@ -104,6 +104,63 @@ namespace CommonLib.Tests
         }
 
         [Fact]
+        public void ExportRemovesOldRowsAndNamesInAnyCaseAndNumericHeadersRead()
+        {
+            using (new TempFolder())
+            {
+                var dt = new DataTable();
+                dt.Columns.Add("Year", typeof(string));
+                dt.Rows.Add("a");
+                dt.Rows.Add("b");
+                Assert.True(dt.ExportToExcel("S", "BOOK.XLSX"));
+                dt.Rows.RemoveAt(1);
+                Assert.True(dt.ExportToExcel("S", "BOOK.XLSX"));
+                IWorkbook workbook;
+                using (var stream = File.OpenRead("BOOK.XLSX"))
+                {
+                    workbook = WorkbookFactory.Create(stream);
+                }
+                workbook.GetSheet("S").GetRow(0).GetCell(0).SetCellValue(2024);
+                using (var stream = File.Create("BOOK.XLSX"))
+                {
+                    workbook.Write(stream);
+                }
+
+                var back = new DataTable();
+                Assert.True(ExcelFileHelper.ExcelToDataTable(back, "BOOK.XLSX", "S"));
+                Assert.Equal("2024", back.Columns[0].ColumnName);
+                Assert.Equal(new[] { new object[] { "a" } }, Rows(back));
+                Assert.False(dt.ExportToExcel("S", "book.txt"));
+            }
+        }
+
+        [Fact]
+        public void CsvQuotesValuesKeepsEmptyDatesAndReportsFailures()
+        {
+            using (new TempFolder())
+            {
+                var dt = new DataTable();
+                dt.Columns.Add("Name", typeof(string));
+                dt.Columns.Add("Time", typeof(DateTime));
+                dt.Rows.Add("a, \"b\"\nc", null);
+                Assert.True(ExcelFileHelper.ExportToCsv(dt, "q.csv", false));
+
+                var back = dt.Clone();
+                Assert.True(ExcelFileHelper.CsvToDataTable("q.csv", back));
+                Assert.Equal(Rows(dt), Rows(back));
+                var untyped = new DataTable();
+                Assert.True(ExcelFileHelper.CsvToDataTable("q.csv", untyped));
+                Assert.Equal(new[] { "Name", "Time" }, untyped.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
+
+                File.WriteAllText("bad.csv", "Count\nx\n");
+                var counts = new DataTable();
+                counts.Columns.Add("Count", typeof(int));
+                Assert.False(ExcelFileHelper.CsvToDataTable("bad.csv", counts));
+                Assert.False(ExcelFileHelper.ExportToCsv(dt, Path.Combine("missing", "q.csv"), false));
+            }
+        }
+
+        [Fact]
         public void CsvExportAndImportKeepTypes()
         {
             using (new TempFolder())

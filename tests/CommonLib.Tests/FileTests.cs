@@ -31,6 +31,9 @@ namespace CommonLib.Tests
                 Assert.Equal("a", File.ReadAllText(Path.Combine("copy", "deep", "a.csv")));
                 Assert.False(CommonFile.DirectoryCopy("nothing", "copy2"));
                 Assert.False(Directory.Exists("copy2"));
+                Directory.CreateDirectory("copy3");
+                File.WriteAllText(Path.Combine("copy3", "sub"), "a file where the subfolder goes");
+                Assert.False(CommonFile.DirectoryCopy("src", "copy3"));
 
                 Assert.True(CommonFile.TestAndCreateDir(Path.Combine("made", "one")));
                 Assert.True(CommonFile.CreateDir(Path.Combine("made", "two")));
