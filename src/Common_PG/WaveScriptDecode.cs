@@ -1540,6 +1540,7 @@ namespace CommonLib.Common_PG
             }
             catch (Exception cc1)
             {
+                LOG.LogStorage.Logs.Add(LOG.LogLevel.Error, cc1.Message + cc1.StackTrace);
             }
             return PIN_RGB;
 
@@ -1587,6 +1588,7 @@ namespace CommonLib.Common_PG
             }
             catch (Exception k)
             {
+                LOG.LogStorage.Logs.Add(LOG.LogLevel.Error, k.Message + k.StackTrace);
             }
 
         }

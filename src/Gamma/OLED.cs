@@ -338,13 +338,15 @@ namespace CommonLib.Gamma
                     {
                         dbMinVoltage = Convert.ToSingle(VolColorMatrix[ch, jj]);
                         index = jj;
+                        dbCurVoltageInside = 0;
                         if (jj > 0)
                         {
+                            index = jj - 1;
                             dbCurVoltageInside = (aim_XYZ[ch] - VolColorMatrix[ch, jj - 1]) / (VolColorMatrix[ch, jj] - VolColorMatrix[ch, jj - 1]);
                         }
                         // Example on the Y row with aim 400: the first smaller value is 375.5833
-                        // at column 2. The fraction is (400−445.1287)/(375.5833−445.1287) ≈ 0.649,
-                        // giving (2 + 0.649) × 0.5 ≈ 1.32 V.
+                        // at column 2. The fraction from column 1 is
+                        // (400−445.1287)/(375.5833−445.1287) ≈ 0.649, giving (1 + 0.649) × 0.5 ≈ 0.82 V.
                         MinVoltage[ch] = Convert.ToSingle((index + dbCurVoltageInside) * Votage_Step);
                         break;
                     }

@@ -242,9 +242,9 @@ namespace CommonLib.Inst
                         // the split on '\0' below.
                         byteReceives[alreadyReceiveLen] = 0;
                         // Stops with 20 bytes spare, so the next Read of up to 20 bytes and the
-                        // terminator write stay inside the 2048-byte buffer. For example, at 2029
+                        // terminator write stay inside the 2048-byte buffer. For example, at 2028
                         // bytes the loop ends without a CRLF.
-                        if (alreadyReceiveLen > byteReceives.Count() - 20)
+                        if (alreadyReceiveLen >= byteReceives.Count() - 20)
                         {
                             break;
                         }

@@ -148,8 +148,7 @@ namespace CommonLib.Inst
 
 
         /// <summary>
-        /// Falls back to factory if the read times out or throws. It also returns factory when the
-        /// reply does not parse, because TryParse writes default(SBW) on failure, and that is off.
+        /// Falls back to factory if the read times out or throws, or if the reply does not parse.
         /// </summary>
         private SBW getSBW()
         {
@@ -163,10 +162,10 @@ namespace CommonLib.Inst
                 Thread.Sleep(10);
                 tmp = serPort.ReadLine();
                 Thread.Sleep(10);
-                // The reply must match a member name exactly, case included, because of the
-                // default TryParse overload. Surrounding text or a trailing '\r' makes the parse
-                // fail.
-                Enum.TryParse<SBW>(tmp, out sbw);
+                // The trimmed reply must match a member name exactly, case included, because of
+                // the default TryParse overload. A failed parse keeps factory.
+                SBW parsed;
+                if (Enum.TryParse<SBW>(tmp.Trim(), out parsed)) sbw = parsed;
             
             }
             catch (Exception ex)
@@ -313,10 +312,9 @@ namespace CommonLib.Inst
                 {
                     while (waitExit)
                     {
-                        // Each call asks for up to 50 bytes at offset bytesRead. The 20-byte
-                        // margin checked below keeps offset + 50 within the 200-byte buffer as
-                        // long as the break fires before bytesRead goes past 180.
-                        readBytes = serPort.Read(data, bytesRead, 50);
+                        // Each call asks for up to 50 bytes at offset bytesRead, and never past the
+                        // end of the 200-byte buffer.
+                        readBytes = serPort.Read(data, bytesRead, Math.Min(50, data.Length - bytesRead));
                         bytesRead += readBytes;
                         if (bytesRead > data.Count() - 20)
                         {

@@ -254,9 +254,9 @@ namespace CommonLib.PatternFile
             try
             {
                 List<WaveSlice> waveSlices = this.allListWaveSlice[PinIndex].listWaveSlice;
-                // The list is cleared before parsing. If any row fails to parse, the exception is
-                // only logged and the pin keeps just the rows read before it.
-                waveSlices.Clear();
+                // All rows are parsed before the list is replaced. If any row fails to parse, the
+                // exception is only logged and the pin keeps its slices.
+                List<WaveSlice> parsed = new();
                 while (index < dt.Rows.Count)
                 {
                     WaveSlice wave = new WaveSlice(0);
@@ -275,9 +275,11 @@ namespace CommonLib.PatternFile
                     // fail even though LoopCount is a uint.
                     wave.LoopCount = ushort.Parse(row["Repeat Time"].ToString());
                     wave.Comment = row["Comment"].ToString();
-                    waveSlices.Add(wave);
+                    parsed.Add(wave);
                     index++;
                 }
+                waveSlices.Clear();
+                waveSlices.AddRange(parsed);
             }
             catch (Exception ex)
             {
@@ -663,14 +665,9 @@ namespace CommonLib.PatternFile
             int count = PatternTable.Rows.Count;
             allListWaveSlice.Capacity = count;
 
-            string FileName = Path.GetFileNameWithoutExtension(FullFileName);
-            // Empty slices are only created when the file name part is empty; otherwise the list
-            // keeps only its reserved capacity.
-            if (FileName == "")
-            {
-                CreateEmptyAllListWave(count);
-                this.ImportPinDB2JSON();
-            }
+            // Each pin gets one empty slice, whatever the file name.
+            CreateEmptyAllListWave(count);
+            this.ImportPinDB2JSON();
             LoadDicVoltage(FullFileName);
         }
         /// <summary>
@@ -835,10 +832,11 @@ namespace CommonLib.PatternFile
                 text = JsonConvert.SerializeObject(this.DicVoltage);
                 File.WriteAllText(FileName, text, Encoding.Default);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                // A failed write shows its error, as ValidCheck shows a failed consistency check.
                 success = false;
+                MessageBox.Show(ex.Message);
             }
             return success;
         }
@@ -972,9 +970,8 @@ namespace CommonLib.PatternFile
             //作为key
             public override int GetHashCode()
             {
-                // The hash comes from the whole serialized object, PGPin included, while Equals
-                // ignores PGPin.
-                string jsonStr = JsonConvert.SerializeObject(this);
+                // The hash comes from what Equals compares: name, Inv and the serialized slices.
+                string jsonStr = Name + Inv + JsonConvert.SerializeObject(this.listWaveSlice);
                 return jsonStr.GetHashCode();
             }
             public bool Equals(PinWaveSliceArray other)

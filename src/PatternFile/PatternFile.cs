@@ -25,8 +25,7 @@ namespace CommonLib.PatternFile
             {
                 int res = 0;
                 // Any other column count, including an empty table, also reports 0. An any-wave
-                // table built by InitAnyWavePatternDt has 3 columns, so it also reports 0 here,
-                // not 2.
+                // table built by InitAnyWavePatternDt has its two fields and the Inv column.
                 switch (this.PatternTable.Columns.Count)
                 {
                     case OldDtFieldCnt:
@@ -36,6 +35,7 @@ namespace CommonLib.PatternFile
                         res = 1;
                         break;
                     case AnyWaveFiledCnt:
+                    case AnyWaveFiledCnt + 1:
                         res = 2;
                         break;
                 }
@@ -193,26 +193,28 @@ namespace CommonLib.PatternFile
                             dr = PatternTable.Rows[index];
                     }
 
-                    // Only the first AnyWaveFiledCnt (2) columns are copied, whichever layout the
-                    // table has. A source with fewer columns stops early.
+                    // Only the first AnyWaveFiledCnt (2) columns are copied, the PG pin and then the
+                    // name, into those columns whichever layout the table has. A source with fewer
+                    // columns stops early.
                     for (int i = 0; i < PatternFile.AnyWaveFiledCnt; i++)
                     {
                         if (i > dtsrc.Columns.Count - 1)
                         {
                             break;
                         }
-                        switch (this.PatternTable.Columns[i].DataType.Name)
+                        int col = PindefColumn(i);
+                        switch (this.PatternTable.Columns[col].DataType.Name)
                         {
                             case "Boolean":
                                 // Any text except exactly "False" becomes true, including "false"
                                 // and an empty cell.
-                                dr[i] = (row[i].ToString() == "False") ? false : true;
+                                dr[col] = (row[i].ToString() == "False") ? false : true;
                                 break;
                             case "Single":
-                                dr[i] = Convert.ToSingle(row[i]);
+                                dr[col] = Convert.ToSingle(row[i]);
                                 break;
                             case "String":
-                                dr[i] = row[i];
+                                dr[col] = row[i];
                                 break;
                         }
                     }
@@ -248,7 +250,8 @@ namespace CommonLib.PatternFile
                     dr = PatternTable.Rows[index];
                 for (int i = 0; i < AnyWaveFiledCnt; i++)
                 {
-                    Type type = this.PatternTable.Columns[i].DataType;
+                    int col = PindefColumn(i);
+                    Type type = this.PatternTable.Columns[col].DataType;
                     if (i > fileds.Count() - 1)
                     {
                         break;
@@ -258,7 +261,7 @@ namespace CommonLib.PatternFile
                         case "Boolean":
                             // Here only a case-insensitive "true" gives true, which is the
                             // opposite default from the DataTable overload.
-                            dr[i] = (fileds[i].ToLower() == "true") ? true : false;
+                            dr[col] = (fileds[i].ToLower() == "true") ? true : false;
                             break;
                         case "Single":
                             try
@@ -267,17 +270,17 @@ namespace CommonLib.PatternFile
                                 // column default on a new row, or the old value on an existing
                                 // row.
                                 if (fileds[i] != "")
-                                    dr[i] = Convert.ToSingle(fileds[i]);
+                                    dr[col] = Convert.ToSingle(fileds[i]);
                             }
                             catch (System.Exception)
                             {
                             }
                             break;
                         case "String":
-                            dr[i] = fileds[i];
+                            dr[col] = fileds[i];
                             break;
                         default:
-                            dr[i] = fileds[i];
+                            dr[col] = fileds[i];
                             break;
                     }
                 }
@@ -285,6 +288,14 @@ namespace CommonLib.PatternFile
                     this.PatternTable.Rows.Add(dr);
                 index++;
             }
+        }
+        /// <summary>
+        /// The table column for field i of a pin definition: the PG pin, then the name. The new
+        /// layout has the name first.
+        /// </summary>
+        private int PindefColumn(int i)
+        {
+            return Ver == 1 ? AnyWaveFiledCnt - 1 - i : i;
         }
         /// <summary>
         /// Column counts other than 21, 8 or 2 leave the columns untouched.
@@ -406,16 +417,16 @@ namespace CommonLib.PatternFile
         {
             try
             {
-                // A null PatternExt throws here. The catch shows the error, and the method still
-                // returns true.
+                // A null PatternExt throws here. The catch shows the error, and the method
+                // returns false.
                 switch (PatternExt.ToLower())
                 {
                     case ".pattern":
                         CommonLib.IO.DBCSVFile.SaveDataTableToCSV(strDirectory + "\\" + strFileName + PatternExt, this.PatternTable);
                         break;
                     case ".jsonpattern":
-                        // Any-wave tables must be saved elsewhere. This throw only reaches the
-                        // catch below, so the caller still sees true.
+                        // Any-wave tables must be saved elsewhere. This throw reaches the catch
+                        // below, so the caller sees false.
                         throw new Exception("任意波形保存不得调用该函数");
                     default:
                         break;
@@ -426,8 +437,8 @@ namespace CommonLib.PatternFile
             catch (System.Exception ex)
             {
                 System.Windows.Forms.MessageBox.Show(ex.Message);
+                return false;
             }
-            // Returns true on every path, so the result cannot be used to detect a failed save.
             return true;
         }
     }

@@ -42,11 +42,20 @@ namespace CommonLib.Tests
                 Assert.Equal(new object[] { "PG1", "VDD", "3", "", "", "", "", true }, reopened.PatternTable.Rows[0].ItemArray);
                 Assert.Equal(2, reopened.PatternTable.Rows.Count);
 
+                var newLayout = new PatternFile.PatternFile(Path.Combine(temp.Path, "N.pattern"), Path.Combine(temp.Path, "Pins.example"));
+                Assert.Equal("PG1", newLayout.PatternTable.Rows[0]["PG_PIN"]);
+                Assert.Equal("VDD", newLayout.PatternTable.Rows[0]["Name"]);
+                var anyWave = new PatternFile.PatternFile(Path.Combine(temp.Path, "A.JsonPattern"), Path.Combine(temp.Path, "Pins.example"), 2);
+                Assert.Equal(2, anyWave.Ver);
+                bool saved = true;
+                Assert.Equal(1, Dialogs.Answer(DialogResult.OK, () => saved = anyWave.save()));
+                Assert.False(saved);
+
                 var xmlPins = new DataSet("Pins");
                 var pins = xmlPins.Tables.Add("Pin");
-                pins.Columns.Add("Name");
                 pins.Columns.Add("PG");
-                pins.Rows.Add("VDD", "PG7");
+                pins.Columns.Add("Name");
+                pins.Rows.Add("PG7", "VDD");
                 xmlPins.WriteXml("Pins.xml");
                 var fromXml = new PatternFile.PatternFile(Path.Combine(temp.Path, "X.pattern"), Path.Combine(temp.Path, "Pins.xml"));
                 Assert.Equal(1, fromXml.Ver);
@@ -59,7 +68,7 @@ namespace CommonLib.Tests
         static PatternAnyWaveFile NewAnyWave(TempFolder temp)
         {
             File.WriteAllLines("Pins.example", new[] { "PG1,VDD", "PG2,VSS", "PG3,VDD" });
-            return new PatternAnyWaveFile(temp.Path + Path.DirectorySeparatorChar, Path.Combine(temp.Path, "Pins.example"));
+            return new PatternAnyWaveFile(Path.Combine(temp.Path, "New.JsonPattern"), Path.Combine(temp.Path, "Pins.example"));
         }
 
         static void SetSlices(PatternAnyWaveFile file, int pin, params object[][] slices)
@@ -129,6 +138,9 @@ namespace CommonLib.Tests
                 Assert.Equal("小循环没有结尾,无法正常预览输出", Assert.Throws<Exception>(() => file.GetWaveScriptList(1, 2f)).Message);
                 file.allListWaveSlice[1].listWaveSlice[0].waveType = WaveType.WAV_REV1;
                 Assert.Equal("切片类型未定义", Assert.Throws<Exception>(() => file.GetWaveScriptList(1, 1f)).Message);
+
+                SetSlices(file, 2, new object[] { "直流", 2, 1, 0, 0 }, new object[] { "未知", 1, 1, 0, 0 });
+                Assert.Equal(0f, file.allListWaveSlice[2].listWaveSlice.Single().voltage);
             }
         }
 
