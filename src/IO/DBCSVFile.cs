@@ -35,9 +35,9 @@ namespace CommonLib.IO
 
         /// <summary>
         /// Appends rows from a headed CSV, adding any missing columns as string columns. Errors are
-        /// logged and swallowed, so the caller sees no failure.
+        /// logged, and false is returned.
         /// </summary>
-        public static void AddDataTableFromCSVWithHeader(string FileName, DataTable dt)
+        public static bool AddDataTableFromCSVWithHeader(string FileName, DataTable dt)
         {
             string tmp = string.Empty;
             DataTable dtHandle = new DataTable();
@@ -73,10 +73,11 @@ namespace CommonLib.IO
             catch (Exception ex)
             {
                 LogStorage.Logs.Add(LogLevel.Error, ex.Message + "\n" + ex.StackTrace);
-            
+                return false;
 
 
             }
+            return true;
         }
 
 
@@ -130,7 +131,7 @@ namespace CommonLib.IO
         /// <summary>
         /// Clears dt's rows, then loads the file. The header only adds columns beyond dt's existing
         /// count, with existing columns matched by position and not by name. Lines with one field
-        /// or fewer are skipped. Bool columns accept "USE" or "TRUE" in any case, and any other
+        /// or fewer are skipped, but for a one-column table only empty lines. Bool columns accept "USE" or "TRUE" in any case, and any other
         /// value becomes false.
         /// </summary>
         public static void LoadDataTableFromCSVWithHeader(string FileName, DataTable dt)
@@ -152,9 +153,8 @@ namespace CommonLib.IO
                 {
                     return;
                 }
-                // Empty header entries are removed here but not in the data lines, so "a,,b" gives
-                // 2 header columns while its data lines give 3 fields.
-                colNames = FileLine[0].Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                // Empty header entries are kept, as in the data lines, so "a,,b" gives 3 columns.
+                colNames = FileLine[0].Split(new char[] { ',' });
                 int FirstLineColCount = colNames.Count();
 
                 int intColCount = dt.Columns.Count;
@@ -173,7 +173,7 @@ namespace CommonLib.IO
                 {
                     j = 0;
                     strLineArr = FileLine[k].Split(new char[] { ',' });
-                    if (strLineArr.Count() <= 1)
+                    if (strLineArr.Count() <= 1 && (dt.Columns.Count > 1 || FileLine[k] == ""))
                     {
                         continue;
                     }
@@ -289,7 +289,7 @@ namespace CommonLib.IO
 
         /// <summary>
         /// Headerless load: every line, including the first, becomes a row. Columns added beyond
-        /// dt's count are named "0", "1" and so on.
+        /// dt's count are named "0", "1" and so on, or by their position where that name is taken.
         /// </summary>
         public static void LoadDataTableFromCSV(string FileName, DataTable dt)
         {
@@ -311,7 +311,7 @@ namespace CommonLib.IO
                 {
                     for (int k = 0; k < FirstLineColCount - intColCount; k++)
                     {
-                        DataColumn dc = new DataColumn(k.ToString());
+                        DataColumn dc = new DataColumn(dt.Columns.Contains(k.ToString()) ? (k + intColCount).ToString() : k.ToString());
                         dt.Columns.Add(dc);
                     }
                 }
@@ -637,9 +637,10 @@ namespace CommonLib.IO
                 for (int i = 0; i < intRC; i++)
                 {
                     dt.Columns[i].DataType = types[i];
-                    // For non-string types, "0" must convert to the column type, or assigning it
-                    // throws.
-                    dt.Columns[i].DefaultValue = "0";
+                    // "0" is the default where it converts to the column type; bool and DateTime
+                    // columns get none.
+                    if (types[i] != typeof(bool) && types[i] != typeof(DateTime))
+                        dt.Columns[i].DefaultValue = "0";
                 }
             }
             return bResult;

@@ -39,19 +39,19 @@ namespace CommonLib.IO
                 StringReader sr = new StringReader(sXml);
                 XmlTextReader xtr = new XmlTextReader(sr);
                 xtr.WhitespaceHandling = WhitespaceHandling.None;
-                // Each segment element becomes its own table in dsTemp, with the segment text as a
-                // single column that carries the element name.
+                // The segment elements become columns of the table ReadXml infers, each column
+                // carrying its element name and the segment text.
                 dsTemp.ReadXml(xtr);
 
-                foreach(DataTable dt in dsTemp.Tables)
+                foreach(DataColumn dc in dsTemp.Tables.Cast<DataTable>().SelectMany(t => t.Columns.Cast<DataColumn>()))
                 {
-                    // The segment name is taken from the first column name, which ReadXml builds
-                    // from the element tag.
-                    String SegName = dt.Columns[0].ColumnName;//从标签中读南段名称
+                    DataTable dt = dc.Table;
+                    // The segment name is the column name, which ReadXml builds from the element tag.
+                    String SegName = dc.ColumnName;//从标签中读南段名称
 
                     if (dt.Rows.Count > 0)
                     {
-                        String strDFSAllLines = dt.Rows[0][0].ToString();
+                        String strDFSAllLines = dt.Rows[0][dc].ToString();
 
                         // An existing table with this name is refilled in place, so its current
                         // columns and types are kept and only missing columns are added.
@@ -59,14 +59,12 @@ namespace CommonLib.IO
                         {
                             DataTable dtTempTable = ds.Tables[SegName];
 
-                            // bResult keeps only the outcome of the last segment, so an earlier
-                            // success can be overwritten by a later empty segment.
-                            bResult = LoadDataTableFromString(strDFSAllLines, dtTempTable, SegName, SpitChar);
+                            bResult |= LoadDataTableFromString(strDFSAllLines, dtTempTable, SegName, SpitChar);
                         }
                         else
                         {
                             DataTable dtTempTable = new DataTable(SegName);
-                            bResult = LoadDataTableFromString(strDFSAllLines, dtTempTable, SegName, SpitChar);
+                            bResult |= LoadDataTableFromString(strDFSAllLines, dtTempTable, SegName, SpitChar);
                             ds.Tables.Add(dtTempTable);
                         }
                     }
@@ -99,9 +97,12 @@ namespace CommonLib.IO
             // Line breaks and tabs are stripped so the layout written by the save method does not
             // end up in the values.
             strDFSAllLines = Regex.Replace(strDFSAllLines, "[\r\n\t]", "");
-            // Head and row terminators both split the text, so "A^B:1^2;3^4;" gives the parts
-            // "A^B", "1^2", "3^4" and a trailing "".
-            string[] strLines = strDFSAllLines.Split(new char[] { HeadEndChar, RowEndChar });
+            // The first head terminator and the row terminators split the text, so "A^B:1^2;3^4;"
+            // gives the parts "A^B", "1^2", "3^4" and a trailing "". Values may hold the head
+            // terminator, as times do.
+            int headEnd = strDFSAllLines.IndexOf(HeadEndChar);
+            if (headEnd >= 0) strDFSAllLines = strDFSAllLines.Remove(headEnd, 1).Insert(headEnd, RowEndChar.ToString());
+            string[] strLines = strDFSAllLines.Split(new char[] { RowEndChar });
             string[] strHeads = strLines[0].Split(new char[] { SpitChar });
 
             // Only headers past the existing column count are added, which matches by position and
@@ -115,8 +116,8 @@ namespace CommonLib.IO
             {
                 string[] strItems = strLines[iLine].Split(new char[] { SpitChar });
                 // Parts with fewer than two fields are skipped, which drops the trailing empty
-                // part and any single-column row.
-                if (strItems.Count() < 2)
+                // part; a one-column table skips only blank parts.
+                if (strItems.Count() < 2 && (dt.Columns.Count > 1 || strLines[iLine].Trim() == ""))
                     continue;
 
                 // A row with more fields than columns throws; a row with fewer fields leaves its
@@ -149,6 +150,8 @@ namespace CommonLib.IO
         {
             // The file is always recreated empty, so any earlier contents are lost before the new
             // segment is written.
+            FileStream fStream = null;
+            StreamWriter strmWriter = null;
             try
             {
                 FileInfo fInfo = new FileInfo(FileName);
@@ -171,8 +174,8 @@ namespace CommonLib.IO
                     fInfo.Create().Close();
                 }
 
-                FileStream fStream = new FileStream(FileName, FileMode.OpenOrCreate, FileAccess.Write);
-                StreamWriter strmWriter = new StreamWriter(fStream);
+                fStream = new FileStream(FileName, FileMode.OpenOrCreate, FileAccess.Write);
+                strmWriter = new StreamWriter(fStream);
                 strmWriter.BaseStream.Seek(0, SeekOrigin.End);
 
                
@@ -201,8 +204,8 @@ namespace CommonLib.IO
                     strLine = "";
                     for (int i = 0; i < dt.Columns.Count; i++)
                     {
-                        // Values are written as they are, so a value containing the separator or a
-                        // terminator will shift the fields when the file is read back.
+                        // Values are written as they are, so a value containing the separator or the
+                        // row terminator will shift the fields when the file is read back.
                         strLine = strLine + dt.Rows[iLine][i].ToString() + SpitChar;
                     }
                     strLine = strLine.Remove(strLine.Length - 1);
@@ -222,6 +225,11 @@ namespace CommonLib.IO
             {
                 throw;
             }
+            finally
+            {
+                strmWriter?.Close();
+                fStream?.Close();
+            }
         }
 
         /// <summary>
@@ -230,6 +238,8 @@ namespace CommonLib.IO
         /// </summary>
         public static void SaveDataTableToV3DFS(string FileName, DataTable dt, string SegName,char SpitChar = ',')
         {
+            FileStream fStream = null;
+            StreamWriter strmWriter = null;
             try
             {
                 FileInfo fInfo = new FileInfo(FileName);
@@ -250,8 +260,8 @@ namespace CommonLib.IO
                     fInfo.Create().Close();
                 }
 
-                FileStream fStream = new FileStream(FileName, FileMode.OpenOrCreate, FileAccess.Write);
-                StreamWriter strmWriter = new StreamWriter(fStream);
+                fStream = new FileStream(FileName, FileMode.OpenOrCreate, FileAccess.Write);
+                strmWriter = new StreamWriter(fStream);
                 strmWriter.BaseStream.Seek(0, SeekOrigin.End);
 
                 String strLine = "";
@@ -289,6 +299,11 @@ namespace CommonLib.IO
             catch (System.Exception e)
             {
                 throw;
+            }
+            finally
+            {
+                strmWriter?.Close();
+                fStream?.Close();
             }
         }
     }

@@ -50,6 +50,15 @@ namespace CommonLib.Tests
                 Assert.Equal(4, appended.Rows.Count);
                 Assert.Equal(new object[] { "b", "False", "2" }, appended.Rows[2].ItemArray);
 
+                File.WriteAllLines("comma.csv", new[] { "a,b,", "1,2,3" });
+                var commas = new DataTable();
+                DBCSVFile.LoadDataTableFromCSVWithHeader("comma.csv", commas);
+                Assert.Equal(new[] { new object[] { "1", "2", "3" } }, Rows(commas));
+                File.WriteAllLines("one.csv", new[] { "Name", "x", "", "y" });
+                var one = new DataTable();
+                DBCSVFile.LoadDataTableFromCSVWithHeader("one.csv", one);
+                Assert.Equal(new[] { new object[] { "x" }, new object[] { "y" } }, Rows(one));
+
                 Assert.Throws<Exception>(() => DBCSVFile.LoadDataTableFromCSVWithHeader("missing.csv", new DataTable()));
                 Assert.Throws<Exception>(() => DBCSVFile.LoadDataTableFromCSV("missing.csv", new DataTable()));
             }
@@ -102,6 +111,9 @@ namespace CommonLib.Tests
             Assert.Equal(0, dt.Rows[0][0]);
             Assert.False(DBCSVFile.DataTableChangeColDataType(dt, new[] { typeof(string) }));
             Assert.Equal(typeof(int), dt.Columns[0].DataType);
+            var flags = DBCSVFile.MakeEmptyDataTable(new[] { "On", "At" });
+            Assert.True(DBCSVFile.DataTableChangeColDataType(flags, new[] { typeof(bool), typeof(DateTime) }));
+            Assert.Equal(typeof(DateTime), flags.Columns[1].DataType);
 
             var after = new DateTime(2024, 3, 1, 9, 0, 0);
             DBCSVFile.GetLogDate(after, "08:00", out string year, out string month, out string date);
@@ -140,6 +152,17 @@ namespace CommonLib.Tests
                 var narrowSet = new DataSet();
                 narrowSet.Tables.Add(narrow);
                 Assert.Throws<Exception>(() => DFSFile.LoadDataSetFromDFS("long.dfs", narrowSet));
+
+                var times = new DataTable();
+                times.Columns.Add("At");
+                times.Rows.Add("12:30:00");
+                DFSFile.SaveDataTableToDFS("t.dfs", times, "Times");
+                File.WriteAllText("both.dfs", File.ReadAllText("t.dfs") + File.ReadAllText(Path.Combine("dfs", "a.dfs")));
+                var both = new DataSet();
+                Assert.True(DFSFile.LoadDataSetFromDFS("both.dfs", both));
+                Assert.Equal(new[] { "Times", "Seg" }, both.Tables.Cast<DataTable>().Select(t => t.TableName));
+                Assert.Equal(new[] { new object[] { "12:30:00" } }, Rows(both.Tables["Times"]));
+                Assert.Equal(2, both.Tables["Seg"].Rows.Count);
 
                 DFSFile.SaveDataTableToV3DFS("v3.dfs", Sample(), "Seg");
                 Assert.Equal(new[] { "<Seg>", "Name,Use,Value", "a,True,1", "b,False,2", "</Seg>" }, File.ReadAllLines("v3.dfs"));

@@ -98,7 +98,7 @@ namespace CommonLib.Tests
         [Fact]
         public void RemoteMacComesFromTheArpTable()
         {
-            Assert.Equal("00-00-00-00-00-00", GetIPMAC.getRemoteMac("127.0.0.1", "127.0.0.1"));
+            Assert.Equal("0", GetIPMAC.getRemoteMac("127.0.0.1", "127.0.0.1"));
 
             var entry = File.ReadAllLines("/proc/net/arp").Skip(1)
                 .Select(l => l.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))

@@ -38,7 +38,7 @@ namespace CommonLib.IO.NetPackage
             string strIP = string.Empty;
             foreach (IPAddress item in ipEntry.AddressList)
             {
-                if (item.ToString().Contains(strLocalIP))
+                if (item.ToString().StartsWith(strLocalIP + "."))
                 {
                     strIP = item.ToString();
                     break;
@@ -51,12 +51,14 @@ namespace CommonLib.IO.NetPackage
         public static string getLocalMac()
         {
             string macDress = null;
-            ManagementObjectSearcher query = new ManagementObjectSearcher("SELECT * FROM Win32_NetworkAdapterConfiguration");
-            ManagementObjectCollection queryCollection = query.Get();
-            foreach (ManagementObject mo in queryCollection)
+            using (ManagementObjectSearcher query = new ManagementObjectSearcher("SELECT * FROM Win32_NetworkAdapterConfiguration"))
+            using (ManagementObjectCollection queryCollection = query.Get())
             {
-                if (mo["IPEnabled"].ToString() == "True")
-                    macDress = mo["MacAddress"].ToString();
+                foreach (ManagementObject mo in queryCollection)
+                {
+                    if (mo["IPEnabled"].ToString() == "True")
+                        macDress = mo["MacAddress"].ToString();
+                }
             }
             return macDress;
         }
@@ -71,6 +73,8 @@ namespace CommonLib.IO.NetPackage
             string strIP = string.Empty;
             for (int iloop = 0; iloop < ipAddress.Length; iloop++)
             {
+                // Several addresses are separated by commas.
+                if (iloop > 0) strIP += ",";
                 strIP += ipAddress[iloop].ToString();
             }
             return strIP.ToString();
@@ -102,6 +106,8 @@ namespace CommonLib.IO.NetPackage
             try
             {
                 Int32 res = SendARP(ldest, lhost, ref macinfo, ref len);
+                // A host that does not answer gives the same "0" as an error.
+                if (res != 0) return 0.ToString();
                 return BitConverter.ToString(BitConverter.GetBytes(macinfo), 0, 6);
             }
             catch (Exception err)
