@@ -368,6 +368,8 @@ namespace CommonLib.IO
         /// </summary>
         public static void SaveDataTableToCSV(string FileName, DataTable dt)
         {
+            System.IO.FileStream f = null;
+            System.IO.StreamWriter sw = null;
             try
             {
                 FileInfo fi = new FileInfo(FileName);
@@ -389,9 +391,9 @@ namespace CommonLib.IO
                     fi.Delete();
                     fi.Create().Close();
                 }
-                System.IO.FileStream f = new System.IO.FileStream(FileName, System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.Write);
+                f = new System.IO.FileStream(FileName, System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.Write);
                 //创建写入实例
-                System.IO.StreamWriter sw = new System.IO.StreamWriter(f, System.Text.Encoding.Default);
+                sw = new System.IO.StreamWriter(f, System.Text.Encoding.Default);
                 //指定写入路径
                 sw.BaseStream.Seek(0, System.IO.SeekOrigin.End);
                 //初始化字符串
@@ -419,6 +421,11 @@ namespace CommonLib.IO
             catch (Exception)
             {
                 throw;
+            }
+            finally
+            {
+                sw?.Close();
+                f?.Close();
             }
         }
 
@@ -455,6 +462,8 @@ namespace CommonLib.IO
         /// </summary>
         public static void SaveDataSetToCSVWithHeader(string FileName, DataSet ds)
         {
+            System.IO.FileStream f = null;
+            System.IO.StreamWriter sw = null;
             try
             {
                 FileInfo fi = new FileInfo(FileName);
@@ -476,9 +485,9 @@ namespace CommonLib.IO
                 }
 
 
-                System.IO.FileStream f = new System.IO.FileStream(FileName, System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.Write);
+                f = new System.IO.FileStream(FileName, System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.Write);
                 //创建写入实例
-                System.IO.StreamWriter sw = new System.IO.StreamWriter(f, System.Text.Encoding.Default);
+                sw = new System.IO.StreamWriter(f, System.Text.Encoding.Default);
                 //指定写入路径
                 sw.BaseStream.Seek(0, System.IO.SeekOrigin.End);
                 //初始化字符串
@@ -524,10 +533,17 @@ namespace CommonLib.IO
             {
                 throw;
             }
+            finally
+            {
+                sw?.Close();
+                f?.Close();
+            }
         }
 
         public static void SaveDataTableToCSVWithHeader(string FileName, DataTable dt)
         {
+            System.IO.FileStream f = null;
+            System.IO.StreamWriter sw = null;
             try
             {
                 FileInfo fi = new FileInfo(FileName);
@@ -547,9 +563,9 @@ namespace CommonLib.IO
                     fi.Delete();
                     fi.Create().Close();
                 }
-                System.IO.FileStream f = new System.IO.FileStream(FileName, System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.Write);
+                f = new System.IO.FileStream(FileName, System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.Write);
                 //创建写入实例
-                System.IO.StreamWriter sw = new System.IO.StreamWriter(f, System.Text.Encoding.Default);
+                sw = new System.IO.StreamWriter(f, System.Text.Encoding.Default);
                 //指定写入路径
                 sw.BaseStream.Seek(0, System.IO.SeekOrigin.End);
                 //初始化字符串
@@ -585,6 +601,11 @@ namespace CommonLib.IO
             catch (Exception)
             {
                 throw;
+            }
+            finally
+            {
+                sw?.Close();
+                f?.Close();
             }
         }
 

@@ -161,14 +161,14 @@ namespace CommonLib.IO
         /// </summary>
         static private bool ExcelToDataTableFirstRowAsHeader(DataTable dt, ISheet sheet, IFormulaEvaluator evaluator)
         {
-            // headerRow is null if row 0 is empty, and GetCell would then throw.
+            // headerRow is null if row 0 is empty, and every column then gets a generated name.
             IRow headerRow = sheet.GetRow(0);
             int cellCount = GetCellCount(sheet);
             
             // handling header.
             for (int j = dt.Columns.Count; j < cellCount; ++j)
             {
-                if (headerRow.GetCell(j) != null)
+                if (headerRow != null && headerRow.GetCell(j) != null)
                 {
                     // A numeric or formula header cell gives its shown text.
                     string colName = new DataFormatter().FormatCellValue(headerRow.GetCell(j), evaluator);

@@ -416,9 +416,10 @@ namespace CommonLib.LOG
         {
             if (this.validSize > 0)
             {
-                // Only the list is cleared. first and last keep their values.
+                // The ring starts over from its first slot.
                 base.Clear();
                 this.validSize = 0;
+                this.first = this.last = 0;
             }
         }
     }

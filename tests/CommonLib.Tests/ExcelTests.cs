@@ -104,7 +104,7 @@ namespace CommonLib.Tests
         }
 
         [Fact]
-        public void ExportRemovesOldRowsAndNamesInAnyCaseAndNumericHeadersRead()
+        public void ExportRemovesOldRowsAndReadsAnyCaseNamesAndOddHeaders()
         {
             using (new TempFolder())
             {
@@ -131,6 +131,15 @@ namespace CommonLib.Tests
                 Assert.Equal("2024", back.Columns[0].ColumnName);
                 Assert.Equal(new[] { new object[] { "a" } }, Rows(back));
                 Assert.False(dt.ExportToExcel("S", "book.txt"));
+
+                workbook.GetSheet("S").RemoveRow(workbook.GetSheet("S").GetRow(0));
+                using (var stream = File.Create("BOOK.XLSX"))
+                {
+                    workbook.Write(stream);
+                }
+                var noHeader = ExcelFileHelper.ExcelToDataSet("BOOK.XLSX").Tables[0];
+                Assert.Equal("F1", noHeader.Columns[0].ColumnName);
+                Assert.Equal(new[] { new object[] { "a" } }, Rows(noHeader));
             }
         }
 

@@ -72,6 +72,14 @@ namespace CommonLib.Tests
             logs.MaxSize = 4;
             logs.Add(LogLevel.Trace, "ring 5");
             Assert.Equal(new[] { "ring 3", "ring 4", "ring 5" }, Enumerable.Range(0, 3).Select(i => logs.Fetch((int)LogLevel.Trace, i).Message));
+
+            var ring = new RingList<string> { MaxSize = 3 };
+            ring.Add("old 1");
+            ring.Add("old 2");
+            ring.Clear();
+            ring.Add("new 1");
+            ring.Add("new 2");
+            Assert.Equal(new[] { "new 1", "new 2" }, new[] { ring.Get(0), ring.Get(1) });
         }
 
         [Fact]
