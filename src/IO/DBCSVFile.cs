@@ -131,8 +131,8 @@ namespace CommonLib.IO
         /// <summary>
         /// Clears dt's rows, then loads the file. The header only adds columns beyond dt's existing
         /// count, with existing columns matched by position and not by name. Lines with one field
-        /// or fewer are skipped, but for a one-column table only empty lines. Bool columns accept "USE" or "TRUE" in any case, and any other
-        /// value becomes false.
+        /// or fewer are skipped, but for a one-column table only empty lines. Bool columns accept
+        /// "USE" or "TRUE" in any case, and any other value becomes false.
         /// </summary>
         public static void LoadDataTableFromCSVWithHeader(string FileName, DataTable dt)
         {
