@@ -9,8 +9,7 @@ namespace CommonLib.Debug
         /// </summary>
         public static bool isInDebug()
         {
-            bool bResult = false;
-            return bResult;
+            return false;
         }
 
     }

@@ -29,9 +29,9 @@ namespace CommonLib.LOG
             {
                 // There is no entry assembly when hosted from unmanaged code. In that case no
                 // config is loaded.
-                var entryAssembly1 = Assembly.GetEntryAssembly();
-                if (entryAssembly1 == null) { return; }
-                string name = entryAssembly1.GetName().Name;
+                var entryAssembly = Assembly.GetEntryAssembly();
+                if (entryAssembly == null) { return; }
+                string name = entryAssembly.GetName().Name;
                 string cfgName = name + "_log4net.config";
                 if (!File.Exists(cfgName))
                 {

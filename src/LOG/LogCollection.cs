@@ -169,7 +169,7 @@ namespace CommonLib.LOG
 
                 lock (this.logRingList)
                 {
-                    LogElement logElement = new LogElement((uint)this.elementCount, level, message);
+                    LogElement logElement = new LogElement(this.elementCount, level, message);
                     try
                     {
                         try

@@ -167,13 +167,13 @@ namespace CommonLib.LOG
                     e.Value = log.Message;
                     break;
             }
-            // Error rows are red except in the view for Level 0, and warning rows are pink except
-            // in the view for Level 1.
-            if (Level != 0 && log.Level == LogLevel.Error)
+            // Error rows are red except in the view of errors alone, and warning rows are pink
+            // except in the view of warnings alone.
+            if (Level != (int)LogLevel.Error && log.Level == LogLevel.Error)
             {
                 this[e.ColumnIndex, e.RowIndex].Style.BackColor = Color.Red;
             }
-            else if (Level!=1 && log.Level == LogLevel.Warning)
+            else if (Level != (int)LogLevel.Warning && log.Level == LogLevel.Warning)
             {
                 this[e.ColumnIndex, e.RowIndex].Style.BackColor = Color.Pink;
             }
