@@ -64,7 +64,7 @@ namespace CommonLib.Inst
 
                 serPort.DiscardInBuffer();
 
-                LogStorage.Logs.Add(LogLevel.Trace, Tag.ToString() + "色度分析仪初始化完成");
+                LogStorage.Logs.Add(LogLevel.Trace, Tag + "色度分析仪初始化完成");
 
             }
             catch (System.Exception ex)
@@ -72,8 +72,8 @@ namespace CommonLib.Inst
                 SetAppState(AppState.Error);
                 LogStorage.Logs.Add(LogLevel.Error, ex.Message + ex.StackTrace);
 
-                string msg = "CA2000A " + Tag.ToString() + "\n" + ex.Message + "\n" + ex.StackTrace;
-                AddMsg(msg, 0);
+                string msg = "CA2000A " + Tag + "\n" + ex.Message + "\n" + ex.StackTrace;
+                AddMsg(msg, ERROR);
             }
 
             return Connected;
@@ -125,13 +125,13 @@ namespace CommonLib.Inst
 
                             result = true;
 
-                            msg = string.Format("CA2000A " + Tag.ToString() + "读取色度坐标 L:{0} Lx:{1} Ly:{2}", Lxy[2], Lxy[0], Lxy[1]);
+                            msg = string.Format("CA2000A " + Tag + "读取色度坐标 L:{0} Lx:{1} Ly:{2}", Lxy[2], Lxy[0], Lxy[1]);
                             AddMsg(msg,2);
                         }
                         else
                         {
-                            msg = string.Format("CA2000A " + Tag.ToString() + " 读取错误信息{0}", data);
-                            AddMsg(msg, 0);
+                            msg = string.Format("CA2000A " + Tag + " 读取错误信息{0}", data);
+                            AddMsg(msg, ERROR);
                         }
                     }
                 }
@@ -142,8 +142,8 @@ namespace CommonLib.Inst
             catch (Exception ex)
             {
                 LogStorage.Logs.Add(LogLevel.Error, ex.Message + ex.StackTrace);
-                msg = "CA2000A " + Tag.ToString() + string.Format("接收内容:{0}", data) + "\n" + ex.Message + "\n" + ex.StackTrace;
-                AddMsg(msg, 0);
+                msg = "CA2000A " + Tag + string.Format("接收内容:{0}", data) + "\n" + ex.Message + "\n" + ex.StackTrace;
+                AddMsg(msg, ERROR);
             }
 
             return result;
@@ -208,7 +208,7 @@ namespace CommonLib.Inst
                 // It is not logged, but it still returns false; the callers here ignore the
                 // result.
                 if (!(e is TimeoutException))
-                    LogStorage.Logs.Add(LogLevel.Error, Tag.ToString() + "色度分析仪读出错误:" + e.ToString());
+                    LogStorage.Logs.Add(LogLevel.Error, Tag + "色度分析仪读出错误:" + e.ToString());
                 return false;
             }
             return result;
@@ -223,7 +223,7 @@ namespace CommonLib.Inst
         {
             string receivedData = "";
             int alreadyReceiveLen = 0;
-            int reveiveLen = 0;
+            int receiveLen = 0;
             bool isNeedWait = true;
             try
             {
@@ -235,8 +235,8 @@ namespace CommonLib.Inst
                 {
                     while (isNeedWait)
                     {
-                        reveiveLen = serPort.Read(byteReceives, alreadyReceiveLen, 20);
-                        alreadyReceiveLen += reveiveLen;
+                        receiveLen = serPort.Read(byteReceives, alreadyReceiveLen, 20);
+                        alreadyReceiveLen += receiveLen;
                         // The zero byte after the new data marks the end of this reply, so stale
                         // bytes from a longer earlier reply in the shared buffer are cut off by
                         // the split on '\0' below.
@@ -261,7 +261,7 @@ namespace CommonLib.Inst
             catch (Exception e)
             {
                 if (!(e is TimeoutException))
-                    LogStorage.Logs.Add(LogLevel.Error, Tag.ToString() + "色度分析仪读出错误:" + e.ToString());
+                    LogStorage.Logs.Add(LogLevel.Error, Tag + "色度分析仪读出错误:" + e.ToString());
             }
             finally
             {

@@ -108,13 +108,13 @@ namespace CommonLib.Inst
                 // parses only its own reply.
                 serPort.DiscardInBuffer();
 
-                LogStorage.Logs.Add(LogLevel.Trace, this.Tag.ToString() + "色度分析仪初始化完成");
+                LogStorage.Logs.Add(LogLevel.Trace, this.Tag + "色度分析仪初始化完成");
             }
             catch (Exception ex)
             {
                 SetAppState(AppState.Error);
                 LogStorage.Logs.Add(LogLevel.Error, ex.Message + ex.StackTrace);
-                string msg = "CA410 " + this.Tag.ToString() + "\n" + ex.Message + "\n" + ex.StackTrace;
+                string msg = "CA410 " + this.Tag + "\n" + ex.Message + "\n" + ex.StackTrace;
                 this.AddMsg(msg, ERROR);
             }
             return Connected;
@@ -150,12 +150,12 @@ namespace CommonLib.Inst
                         Lxy[1] = double.Parse(arret[4]);
                         Lxy[2] = double.Parse(arret[5]);
                         bRead = true;
-                        sMsg = string.Format("CA410 " + this.Tag.ToString() + "读取色度坐标 L:{0} Lx:{1} Ly:{2}", Lxy[2], Lxy[0], Lxy[1]);
+                        sMsg = string.Format("CA410 " + this.Tag + "读取色度坐标 L:{0} Lx:{1} Ly:{2}", Lxy[2], Lxy[0], Lxy[1]);
                         AddMsg(sMsg, 2);
                     }
                     else
                     {
-                        sMsg = string.Format("CA410 " + this.Tag.ToString() + " 读取错误信息{0}", rete);
+                        sMsg = string.Format("CA410 " + this.Tag + " 读取错误信息{0}", rete);
                         AddMsg(sMsg, ERROR);
                     }
 
@@ -173,7 +173,7 @@ namespace CommonLib.Inst
                 // Parse failures land here; the raw reply is included to show what the instrument
                 // sent.
                 LogStorage.Logs.Add(LogLevel.Error, ex.Message + ex.StackTrace);
-                sMsg = "CA410 " + this.Tag.ToString() + string.Format("接收内容:{0}", rete ) + "\n" + ex.Message + "\n" + ex.StackTrace ;
+                sMsg = "CA410 " + this.Tag + string.Format("接收内容:{0}", rete ) + "\n" + ex.Message + "\n" + ex.StackTrace ;
                 AddMsg(sMsg, ERROR);
             }
             
@@ -248,7 +248,7 @@ namespace CommonLib.Inst
             catch (Exception ex)
             {
                 if (!(ex is TimeoutException))
-                    LogStorage.Logs.Add(LogLevel.Error, (this.Tag.ToString() + "色度分析仪读出错误:" + ex.ToString()));
+                    LogStorage.Logs.Add(LogLevel.Error, this.Tag + "色度分析仪读出错误:" + ex.ToString());
                 return false;
             }
             return ret;
@@ -295,7 +295,7 @@ namespace CommonLib.Inst
                 // Any other exception is logged and yields an empty string, so callers see it the
                 // same as no reply.
                 if (!(ex is TimeoutException))
-                    LogStorage.Logs.Add(LogLevel.Error, (this.Tag.ToString() + "色度分析仪读出错误:" + ex.ToString()));
+                    LogStorage.Logs.Add(LogLevel.Error, this.Tag + "色度分析仪读出错误:" + ex.ToString());
                 else
                 {
                     rete = Encoding.ASCII.GetString(byteReceives, 0, totalRecv).Trim('\0');
@@ -876,7 +876,7 @@ namespace CommonLib.Inst
         /// </summary>
         public override bool ReadWaveForm(int points, ref double[] waveForm)
         {
-            int onenumber = 64;
+            int pointsPerBlock = 64;
             bool bread = false;
             string rete = string.Empty;
             int subTimes = 0;
@@ -910,8 +910,8 @@ namespace CommonLib.Inst
                 serPort.Write("MES,1\r");
                 rete = ReadAll();
 
-                subTimes = points / onenumber;
-                waveForm = new double[subTimes * onenumber];
+                subTimes = points / pointsPerBlock;
+                waveForm = new double[subTimes * pointsPerBlock];
                 int iWaveCount = 0;
                 iCountRead = 0;
                 // Requests blocks 0 through subTimes, one more than the data blocks: the reply to
@@ -934,8 +934,8 @@ namespace CommonLib.Inst
                         int totalCount = ArrStr.Count();
                         // Capped at 64 per block, so subTimes blocks never overflow the array; a
                         // short block leaves its tail as zeros.
-                        if (totalCount > onenumber)
-                            totalCount = onenumber;
+                        if (totalCount > pointsPerBlock)
+                            totalCount = pointsPerBlock;
                         var arrdata = new double[totalCount];
 
                         for (iIndex = 0; iIndex < totalCount; iIndex++)

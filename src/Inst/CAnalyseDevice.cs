@@ -140,7 +140,7 @@ namespace CommonLib.Inst
         protected void SetAppState(AppState state)
         {
             appState = state;
-            string msg = "色度分析仪 " + this.Tag.ToString() + "色度分析仪网络连接状态为" + appState.ToString() ;
+            string msg = "色度分析仪 " + this.Tag + "色度分析仪网络连接状态为" + appState.ToString() ;
             AddMsg(msg);
             var eve = new StateEventArgs(appState);
             

@@ -123,7 +123,7 @@ namespace CommonLib.Inst
                 // The mode is read back with ReadLine before DataReceived is hooked up, so this
                 // synchronous reply does not signal EventReceive.
                 SBW currSBW = getSBW();
-                serPort.DataReceived += BigAngle_DataReceived;
+                serPort.DataReceived += SerPort_DataReceived;
                 if (currSBW != m_sbw)
                 {
                     LogStorage.Logs.Add(LogLevel.Warning, "Hyperion " + Tag + " " + m_sbw.ToString() + "设置 模式错误!");
@@ -137,7 +137,7 @@ namespace CommonLib.Inst
                 SetAppState(AppState.Error);
                 LogStorage.Logs.Add(LogLevel.Error, ex.Message + ex.StackTrace);
                 string msg = "Hyperion " + Tag + "\n" + ex.Message + "\n" + ex.StackTrace;
-                AddMsg(msg, 0);
+                AddMsg(msg, ERROR);
             }
             
             // Errors are logged and reported but not rethrown, so the return value is the only
@@ -209,7 +209,7 @@ namespace CommonLib.Inst
                 serPort.Close();
                 // The handler is detached after Close, so a DataReceived event already queued can
                 // still set EventReceive once more.
-                serPort.DataReceived -= BigAngle_DataReceived;
+                serPort.DataReceived -= SerPort_DataReceived;
             }
            
             Connected = false;
@@ -264,7 +264,7 @@ namespace CommonLib.Inst
                 LogStorage.Logs.Add(LogLevel.Error, ex.Message + ex.StackTrace);
 
                 tmp = "Hyperion " + Tag + "\n" + ex.Message + "\n" + ex.StackTrace;
-                AddMsg(tmp, 0);
+                AddMsg(tmp, ERROR);
             }
             return bResult;
         }
@@ -287,7 +287,7 @@ namespace CommonLib.Inst
         {
         }
 
-        void BigAngle_DataReceived(object sender, SerialDataReceivedEventArgs e)
+        void SerPort_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
             EventReceive.Set();
         }
