@@ -60,7 +60,6 @@ namespace CommonLib.Gamma
         /// </summary>
         public static void XYZToRGB(double dbX, double dbY, double dbZ, ref double dbR, ref double dbG, ref double dbB)
         {
-            string date = System.DateTime.Now.ToString("yyyyMMddHHmmss");
             double X = dbX / 100;
             double Y = dbY / 100;
             double Z = dbZ / 100;
@@ -326,7 +325,6 @@ namespace CommonLib.Gamma
             double index = 0;
             double dbCurVoltageInside = 0;
             float dbMinVoltage = 0f;
-            SRGBVoltageData dbCurVoltage;
             // Each matrix row holds one channel's X, Y or Z values in descending order, one column
             // per voltage step. The first column below the aim is found, and the voltage is
             // interpolated between it and the previous column.
@@ -352,8 +350,7 @@ namespace CommonLib.Gamma
                     }
                 }
             }
-            dbCurVoltage = new SRGBVoltageData(MinVoltage[0], MinVoltage[1], MinVoltage[2]);
-            return dbCurVoltage;
+            return new SRGBVoltageData(MinVoltage[0], MinVoltage[1], MinVoltage[2]);
 
         }
 
@@ -380,7 +377,7 @@ namespace CommonLib.Gamma
                 sCurColorVal.dbZ.ToString("0.000")
                 );
 
-                string strMode = string.Format(string.Format("{0}选中调节模式{1}", Tag, colorType.ToString()));
+                string strMode = string.Format("{0}选中调节模式{1}", Tag, colorType.ToString());
                 LogStorage.Logs.Add(LogLevel.Trace, strMode);
             }
 
@@ -599,7 +596,6 @@ namespace CommonLib.Gamma
         protected virtual void GetNextWData(int channel, double dbP, double dbT, ref float nVol)
         {
             float VowStep = 0.0015f;
-            float[] stepTable = { 0.005f, 0.015f, 0.05f, 0.1f, 0.15f, 0.2f };
             // Step proportional to the error, subtracted so that a reading below target lowers the
             // voltage. Example: target 100, reading 90 → the voltage drops by 10 × 0.0015 = 0.015,
             // then is clamped to MIN_VOL..MAX_VOL.
@@ -615,7 +611,6 @@ namespace CommonLib.Gamma
         protected virtual void GetNextRGBData(int channel, double dbP, double dbT, ref float nVol)
         {
             float VowStep = 0.003f;
-            float[] stepTable = { 0.015f, 0.05f, 0.1f, 0.15f, 0.2f, 0.3f };
             // Same rule as GetNextWData with a larger factor. Example: a gap of 10 in the RGB
             // value lowers the voltage by 0.03.
             nVol = nVol - (float)((dbT - dbP) * VowStep);
@@ -706,9 +701,9 @@ namespace CommonLib.Gamma
             double x2 = uv2[0];
             double y2 = uv2[1];
 
-            double y_v = Math.Pow(x1 - x2, 2);
-            double x_v = Math.Pow(y1 - y2, 2);
-            jncd = Math.Sqrt(y_v + x_v) / 0.004;
+            double x_v = Math.Pow(x1 - x2, 2);
+            double y_v = Math.Pow(y1 - y2, 2);
+            jncd = Math.Sqrt(x_v + y_v) / 0.004;
 
 
             return jncd;
@@ -871,7 +866,6 @@ namespace CommonLib.Gamma
         /// <param name="nVol"></param>
         protected override void GetNextWData(int channel, double dbCurrent, double dbTarget, ref float nVol)
         { 
-            string[] ColorTargetName = { "W", "R", "G", "B" };
             double dbVowStep = 0;
             // Positive when the reading is below the target. Because the step is subtracted,
             // reaching a higher value means lowering the voltage.
@@ -950,7 +944,6 @@ namespace CommonLib.Gamma
             if (nVol > MAX_VOL) nVol = MAX_VOL;
             if (nVol < MIN_VOL) nVol = MIN_VOL;
 
-            string str = string.Format("{0},{1},{2},{3},{4}", ColorTargetName[channel], dbTarget, exponent, dbVowStep, nVol);
             // The clamps above never catch NaN, because every comparison with NaN is false. A
             // non-finite result therefore gets past them and is forced to MAX_VOL here instead.
             if (double.IsInfinity(nVol) || double.IsNaN(nVol))
@@ -1095,9 +1088,7 @@ namespace CommonLib.Gamma
                 0f, 0f, 0f);
 
 
-            bool bRet = base.Set1stADJ(sCurColorVal, ref sNowRGB, colorType);//有页面调用退出
-
-            return bRet;
+            return base.Set1stADJ(sCurColorVal, ref sNowRGB, colorType);//有页面调用退出
         }
 
 
@@ -1111,7 +1102,7 @@ namespace CommonLib.Gamma
         {
             // mainHeraBefore is ordered x, y, Lv, the same order the SMeterColorData array
             // constructor expects.
-            dtBalanceLog.WriteLOG(mainHeraBefore[2], mainHeraBefore[0], mainHeraBefore[1],
+            dtBalanceLog.WriteLOG(mainHeraBefore[L], mainHeraBefore[X], mainHeraBefore[Y],
                 RGBVoltageBefore[0], RGBVoltageBefore[1], RGBVoltageBefore[2],
                 currentBefore);
         }
