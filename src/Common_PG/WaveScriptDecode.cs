@@ -582,15 +582,14 @@ namespace CommonLib.Common_PG
                 if (patternName == "")
                     return fDefPriod;
 
-                var xx = from p in doc.Descendants("PERIOD").Elements()
-                         where p.Name == patternName
-                         select p;
-                var PeriodValue = xx.FirstOrDefault();
+                var periods = from p in doc.Descendants("PERIOD").Elements()
+                              where p.Name == patternName
+                              select p;
+                var PeriodValue = periods.FirstOrDefault();
 
                 if (PeriodValue != null)
                 {
-                    XElement el = PeriodValue;
-                    strDefPriod = el.Value.Trim();
+                    strDefPriod = PeriodValue.Value.Trim();
                     fDefPriod = Convert.ToSingle(strDefPriod);
                 }
                 else
@@ -641,10 +640,8 @@ namespace CommonLib.Common_PG
                 XElement el = pQuery.FirstOrDefault();
                 if (el != null)
                 {
-                    XElement xx = el;
-
                     int i = 0;
-                    foreach (XElement item in xx.Elements())
+                    foreach (XElement item in el.Elements())
                     {
                         item.Value = PIN_RGB[i++].ToString();
 
@@ -673,13 +670,9 @@ namespace CommonLib.Common_PG
         /// </summary>
         public double LoadKValue()
         {
-            //PIN针脚数组
-            string STRK;
             //默认值
             double K = 10030.0;
-            STRK = "0";
 
-            string current = Environment.CurrentDirectory;
             if (this.PatternDirectory == "")
             {
                 MessageBox.Show("白平衡文件路径为空");
@@ -699,17 +692,7 @@ namespace CommonLib.Common_PG
 
                 if (el !=null)
                 {
-                     XElement xx = el;
-
-                   
-
-                    var item = xx;
-
-                        STRK = item.Value;
-                        K = Convert.ToDouble(STRK);
-
- 
-                    
+                    K = Convert.ToDouble(el.Value);
                 }
                 else
                 {
@@ -801,12 +784,9 @@ namespace CommonLib.Common_PG
                 XElement xItem = pQuery.FirstOrDefault();
                 if (xItem != null)
                 {
-                    var xx = xItem as XElement;
-
                     for (int i = 0; i < ColorPatternName.Count(); ++i)
                     {
-                        XElement c1 = xx.Element(ColorPatternName[i]);
-                        c1.Value = PatternNames[i];
+                        xItem.Element(ColorPatternName[i]).Value = PatternNames[i];
 
                     }
                 }
@@ -872,8 +852,7 @@ namespace CommonLib.Common_PG
 
             if (xItem != null)
             {
-                XElement el = xItem;
-                strDefPriod = el.Value.Trim();
+                strDefPriod = xItem.Value.Trim();
                 fDefPriod = Convert.ToSingle(strDefPriod);
             }
 
@@ -917,8 +896,7 @@ namespace CommonLib.Common_PG
                     // newly added entry leaves the default as it was.
                     strDefPriod = period.ToString();
                     fDefPriod = Convert.ToSingle(strDefPriod);
-                    XElement el = PeriodValue;
-                    el.Value = period.ToString();
+                    PeriodValue.Value = period.ToString();
                 }
                 else
                 {
@@ -980,32 +958,18 @@ namespace CommonLib.Common_PG
             // The folder comparison is an exact string match against the stored directory.
             if (PatternDirectory != path)
             {
-                var e = new Exception("setCurrentPatternDirectory(path)没有被执行过");
-                throw e;
+                throw new Exception("setCurrentPatternDirectory(path)没有被执行过");
             }
 
             var allpatterlines = File.ReadAllLines(FullFileName);
-            int i = 0;
-            int c1, c2, c3;
-            c1 = c2 = c3 = 0;
-
-            string[][] data = new string[allpatterlines.GetLength(0)][];
-
 
             try
             {
-                for (i = 0; i < data.GetLength(0); i++)
-                    data[i] = allpatterlines[i].Split(',');
-
-                i = 0;
                 var rgbList = new List<List<WaveScript>>(3);
-                // Each non-zero pin is a 1-based line number in the pattern file. zero, c1 and c2
-                // receive the step count, the packed loop bounds and the loop count, none of which
-                // are used here.
+                // Each non-zero pin is a 1-based line number in the pattern file. The step count,
+                // the packed loop bounds and the loop count are not used here.
                 foreach (var item in ColorPIN_RGB)
                 {
-                    int zero = 3;
-
                     // NO = 0 的针脚进行过滤，不进行波形输出
                     if (item == 0)
                         continue;
@@ -1013,8 +977,8 @@ namespace CommonLib.Common_PG
 
 
                     List<WaveScript> wavListel = GetWaveScriptList(
-                        out zero,
-                    out c1,out c2,
+                        out _,
+                    out _,out _,
                     allpatterlines[item - 1]);
                     //0 电压 1 体制 1 周期 2 周期a1 3 周期a2 4 周期a 5 开始状态 true 低到高 false 高到低
                     //如果压值是“”的话默认为0    如果周期是“”则默认为cycle  如果其他默认值为0
@@ -1272,28 +1236,16 @@ namespace CommonLib.Common_PG
             string path = Path.GetDirectoryName(FullFileName);
             if (PatternDirectory != path)
             {
-                var e = new Exception("setCurrentPatternDirectory(path)没有被执行过");
-                throw e;
+                throw new Exception("setCurrentPatternDirectory(path)没有被执行过");
             }
 
             var allpatterlines = File.ReadAllLines(FullFileName);
-            int i = 0;
-            int c1, c2, c3;
-            c1 = c2 = c3 = 0;
-
-            string[][] data = new string[allpatterlines.GetLength(0)][];
 
             try
             {
-                for (i = 0; i < data.GetLength(0); i++)
-                    data[i] = allpatterlines[i].Split(',');
-
-                i = 0;
                 var rgbList = new List<List<WaveScript>>(3);
                 foreach (var item in PIN_RGB)
                 {
-                    int zero = 3;
-
                     // NO = 0 的针脚进行过滤，不进行波形输出
                     if (item == 0)
                         continue;
@@ -1301,8 +1253,8 @@ namespace CommonLib.Common_PG
 
 
                     List<WaveScript> wavListel = GetWaveScriptList(
-                        out zero,
-                        out c1, out c2,
+                        out _,
+                        out _, out _,
                         allpatterlines[item - 1]);
                     //0 电压 1 体制 1 周期 2 周期a1 3 周期a2 4 周期a 5 开始状态 true 低到高 false 高到低
                     //如果压值是“”的话默认为0    如果周期是“”则默认为cycle  如果其他默认值为0
@@ -1340,24 +1292,23 @@ namespace CommonLib.Common_PG
 
             try
             {
-                String fullname1 = Path + "\\" + OledDefFile;
+                String defFileName = Path + "\\" + OledDefFile;
 
 
-                XDocument doc = XDocument.Load(fullname1);
+                XDocument doc = XDocument.Load(defFileName);
                 var pQuery = from p in doc.Descendants("ColorPatterns") select p;
 
                 XElement xItem = pQuery.FirstOrDefault();
 
                 if (xItem != null)
                 {
-                    XElement xx = xItem;
-                    foreach (XElement item in xx.Elements())
+                    foreach (XElement item in xItem.Elements())
                     {
                         ColorPatternsList.Add(item.Value);
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }
@@ -1375,18 +1326,17 @@ namespace CommonLib.Common_PG
         {
             try
             {
-                String fullname1 = Path + "\\" + OledDefFile;
+                String defFileName = Path + "\\" + OledDefFile;
 
 
-                XDocument doc = XDocument.Load(fullname1);
+                XDocument doc = XDocument.Load(defFileName);
                 var pQuery = from p in doc.Descendants("ColorPatterns") select p;
 
                 XElement xItem = pQuery.FirstOrDefault();
 
                 if (xItem != null)
                 {
-                    XElement xx = xItem;
-                    foreach (XElement item in xx.Elements())
+                    foreach (XElement item in xItem.Elements())
                     {
                         //读波形描述文件，转换为波形控件数据保存在属性值
                         string fullname = Path + "\\" + item.Value + ".Pattern";
@@ -1406,7 +1356,7 @@ namespace CommonLib.Common_PG
 
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }
@@ -1434,17 +1384,16 @@ namespace CommonLib.Common_PG
 
             try
             {
-                String fullname1 = Path + "\\" +OledDefFile;
-                XDocument doc = XDocument.Load(fullname1);
+                String defFileName = Path + "\\" +OledDefFile;
+                XDocument doc = XDocument.Load(defFileName);
                 var pQuery = from p in doc.Descendants("ColorPIN") select p;
 
                 XElement xItem = pQuery.FirstOrDefault();
 
                 if (xItem != null)
                 {
-                    XElement xx = xItem;
                     int i = 0;
-                    foreach (XElement item in xx.Elements())
+                    foreach (XElement item in xItem.Elements())
                     {
                         // ColorPIN children are read in document order into slots 0-5. More than 6
                         // children throws.
@@ -1460,7 +1409,7 @@ namespace CommonLib.Common_PG
                     Array.Copy(PIN_RGB, ColorPIN_RGB, PIN_RGB.Count());
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }
@@ -1478,8 +1427,7 @@ namespace CommonLib.Common_PG
             int i = 0;
             //根目录
 
-            string current = Environment.CurrentDirectory;
-            String fullname1 = path  + "\\" + OledDefFile;
+            String defFileName = path  + "\\" + OledDefFile;
             WhiteBlancePatternFileName = WhiteBalanceFile;
             // An empty path returns the current pins without reading anything.
             if (path =="")
@@ -1490,7 +1438,7 @@ namespace CommonLib.Common_PG
 
             try
             {
-                XDocument doc = XDocument.Load(fullname1);
+                XDocument doc = XDocument.Load(defFileName);
 
 
 
@@ -1503,9 +1451,8 @@ namespace CommonLib.Common_PG
 
                 if (xItem != null)
                 {
-                    XElement xx = xItem;
                     i = 0;
-                    foreach (XElement item in xx.Elements())
+                    foreach (XElement item in xItem.Elements())
                     {
                         PIN_RGB[i++] = Convert.ToUInt32(item.Value);
 
@@ -1516,17 +1463,16 @@ namespace CommonLib.Common_PG
                 //读取白平衡文件消息，读取PatternFile对应的文件，把值存到RGBWave数组
                 if (xItem != null)
                 {
-                    XElement xx = xItem;
-                    if (xx.Value.ToString() == string.Empty)
+                    if (xItem.Value == string.Empty)
                     {
                         MessageBox.Show("White Pattern 没有设定,请检查 ");
                         return PIN_RGB;
                     }
-                    string fullname = path + "\\" + xx.Value.ToString();
+                    string fullname = path + "\\" + xItem.Value;
                     if (File.Exists(fullname))
                     {
                         var allpatterlines = File.ReadAllLines(fullname);
-                        WhiteBlancePatternFileName = WhiteBalanceFile = xx.Value;
+                        WhiteBlancePatternFileName = WhiteBalanceFile = xItem.Value;
 
                         for (int j = 0; j < RGBWave.Count(); j++)
                         {
@@ -1561,7 +1507,7 @@ namespace CommonLib.Common_PG
                 PatternDirectory = path;
 
                 string useless = string.Empty;
-                var white = LoadBalancePINInfo(path, ref useless);
+                LoadBalancePINInfo(path, ref useless);
                 //读取
                 //读PATTERN配置，读取目录下的所有PAT文件。
                 List<string[]> PatternList = new List<string[]>(3);
@@ -1614,8 +1560,7 @@ namespace CommonLib.Common_PG
                 XElement el = pQuery.FirstOrDefault();
                 if (el != null)
                 {
-                    XElement xx = el;
-                    xx.Value = File;
+                    el.Value = File;
 
                     doc.Save(PatternDirectory + "\\" + OledDefFile);
                 }
@@ -1639,11 +1584,11 @@ namespace CommonLib.Common_PG
             bool ret = false;
             try
             {
-                string fullname1 = Path + "\\" +OledDefFile;
+                string defFileName = Path + "\\" +OledDefFile;
                 string[] pinNode = { "R1", "G1", "B1", "R2", "G2", "B2" };
 
 
-                XDocument doc = XDocument.Load(fullname1);
+                XDocument doc = XDocument.Load(defFileName);
 
 
                 //强行裁剪
@@ -1653,12 +1598,9 @@ namespace CommonLib.Common_PG
                 XElement el = pQuery.FirstOrDefault();
                 if (el != null)
                 {
-                    XElement xx = el;
-
                     for (int i = 0; i < pinNode.Count(); ++i)
                     {
-                        XElement c1 = xx.Element(pinNode[i]);
-                        c1.Value = ColorPIN[i].ToString();
+                        el.Element(pinNode[i]).Value = ColorPIN[i].ToString();
 
                     }
 
@@ -1682,13 +1624,13 @@ namespace CommonLib.Common_PG
                     doc.Root.Add(toAdd);
 
                 }
-                doc.Save(fullname1);
+                doc.Save(defFileName);
 
                 ret = true;
 
 
             }
-            catch (Exception cc1)
+            catch (Exception)
             {
                 throw;
             }
