@@ -158,7 +158,7 @@ namespace CommonLib.IO
                  }
 
              }
-             catch(Exception e)
+             catch(Exception)
              {
                  bResult = false;
                  // The error is rethrown, so false is never returned to the caller.
@@ -320,10 +320,6 @@ namespace CommonLib.IO
                  DirectoryInfo di = new DirectoryInfo(dir);
                  if (!di.Exists)
                  {
-                     string parent = Directory.GetCurrentDirectory();
-                     // The result is thrown away, so this line changes nothing.
-                     parent.Replace(".", parent);
-
                     // Create also makes any missing parent folders.
                     di.Create();
 

@@ -63,8 +63,7 @@ namespace CommonLib.IO
                     {
 
                         tmp = dtHandle.Columns[i].ColumnName;
-                        object obj = dr[i];
-                        NewRow[tmp] = obj;
+                        NewRow[tmp] = dr[i];
                     }
                     dt.Rows.Add(NewRow);
 
@@ -100,8 +99,6 @@ namespace CommonLib.IO
         public static void LoadDataTableFromCSVWithColType(string FileName, DataTable dtDst)
         {
             int i = 0;
-            string tmp = string.Empty;
-            object objTmp = new object();
             DataTable dtSrc = new DataTable();
             try
             {
@@ -115,9 +112,7 @@ namespace CommonLib.IO
                     dtDst.Rows.Add(drNew);
                     foreach (string f in hN)
                     {
-                        tmp = f;
-                        objTmp = dtSrc.Rows[i][tmp];
-                        drNew[tmp] = objTmp;
+                        drNew[f] = dtSrc.Rows[i][f];
                     }
                 }
             }
@@ -162,7 +157,7 @@ namespace CommonLib.IO
                 {
                     for (k = 0; k < FirstLineColCount - intColCount; k++)
                     {
-                        DataColumn dc = new DataColumn(colNames[k + intColCount].ToString());
+                        DataColumn dc = new DataColumn(colNames[k + intColCount]);
                         dt.Columns.Add(dc);
                     }
                 }
@@ -190,13 +185,12 @@ namespace CommonLib.IO
                         if (tp == typeof(bool))
                         {
                             bool bDst = (strDst.ToUpper() == "USE" || strDst.ToUpper() == "TRUE") ? true : false;
-                            dr[j] = (bool)bDst;
+                            dr[j] = bDst;
 
                         }
                         else
                         {
-                            object sDst = strDst;
-                            dr[j] = (string)sDst;
+                            dr[j] = strDst;
 
                         }
                     }
@@ -239,7 +233,7 @@ namespace CommonLib.IO
                 {
                     for (k = 0; k < FirstLineColCount - intColCount; k++)
                     {
-                        DataColumn dc = new DataColumn(colNames[k + intColCount].ToString());
+                        DataColumn dc = new DataColumn(colNames[k + intColCount]);
                         dt.Columns.Add(dc);
                     }
                 }
@@ -262,13 +256,12 @@ namespace CommonLib.IO
                         if (tp == typeof(bool))
                         {
                             bool bDst = (strDst.ToUpper() == "USE" || strDst.ToUpper() == "TRUE") ? true : false;
-                            dr[j] = (bool)bDst;
+                            dr[j] = bDst;
 
                         }
                         else
                         {
-                            object sDst = strDst;
-                            dr[j] = (string)sDst;
+                            dr[j] = strDst;
 
                         }
                     }
@@ -339,8 +332,7 @@ namespace CommonLib.IO
                             }
                             else
                             {
-                                object objF = f;
-                                dr[j] = objF;
+                                dr[j] = f;
                             }
                         }
                         catch (Exception)
@@ -493,7 +485,6 @@ namespace CommonLib.IO
                 //初始化字符串
                 foreach (DataTable dt in ds.Tables)
                 {
-                    string stringLine = string.Empty;
                     string stringLine1 = "";                      //清空
 
                     for (int i = 0; i < dt.Columns.Count; i++)
@@ -617,7 +608,6 @@ namespace CommonLib.IO
             // Columns are appended after any existing ones. types must be at least as long as
             // colNames.
             DataColumn col;
-            int i = dt.Columns.Count;
             for (int j = 0; j < colNames.Count(); j++)
             {
                 col = new DataColumn(colNames[j], types[j]);

@@ -221,7 +221,7 @@ namespace CommonLib.IO
                 strmWriter.Close();
                 fStream.Close();
             }
-            catch (System.Exception e)
+            catch (System.Exception)
             {
                 throw;
             }
@@ -296,7 +296,7 @@ namespace CommonLib.IO
                 strmWriter.Close();
                 fStream.Close();
             }
-            catch (System.Exception e)
+            catch (System.Exception)
             {
                 throw;
             }

@@ -16,7 +16,7 @@ namespace CommonLib.IO
                 return;
             }
             DataFormatter formatter = new DataFormatter();
-            int cellCount = Math.Min((int)row.LastCellNum, dataRow.Table.Columns.Count);
+            int cellCount = Math.Min(row.LastCellNum, dataRow.Table.Columns.Count);
             for (int j = 0; j < cellCount; ++j)
             {
                 ICell cell = row.GetCell(j);

@@ -346,7 +346,7 @@ namespace CommonLib.IO
                 row = sheet.CreateRow(0);
                 for (int j = 0; j < data.Columns.Count; ++j)
                 {
-                    row.CreateCell(j, CellType.String).SetCellValue(data.Columns[j].ColumnName.ToString());            //excel只能识别表头是string类型的数据
+                    row.CreateCell(j, CellType.String).SetCellValue(data.Columns[j].ColumnName);            //excel只能识别表头是string类型的数据
                 }
 
                 IDataFormat dataFormatCustom = workbook.CreateDataFormat();

@@ -77,7 +77,7 @@ namespace CommonLib.IO.NetPackage
                 if (iloop > 0) strIP += ",";
                 strIP += ipAddress[iloop].ToString();
             }
-            return strIP.ToString();
+            return strIP;
         }
         #endregion
 
