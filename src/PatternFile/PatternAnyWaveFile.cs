@@ -355,7 +355,7 @@ namespace CommonLib.PatternFile
             }
             // The collected slices, from head through tail, are emitted cycleCount times, so a
             // repeat count of 0 produces no points and no time.
-            for (int xx = 0; xx < cycleCount; xx++)
+            for (int cycle = 0; cycle < cycleCount; cycle++)
             {
                 for (pos = 0; pos < WaveSlices.Count(); pos++)
                 {
@@ -378,8 +378,7 @@ namespace CommonLib.PatternFile
             List<DataPoint> dataPointsSub = new List<DataPoint>();
             // Period is converted to integer ticks so it can be compared exactly with AllTime at
             // the end; a period of 2.5 becomes 250 ticks.
-            double xxx = period * Timebase;
-            int Period1 = (int)Math.Round(xxx, 0);
+            int periodTicks = (int)Math.Round(period * Timebase, 0);
             int WaveTime = 0;
             float WaveVoltage = 0;
             int AllTime = 0;
@@ -389,7 +388,7 @@ namespace CommonLib.PatternFile
             if (listWaveSlice.Count == 0)
             {
                 dataPoints.Add(new DataPoint(0d, WaveVoltage));
-                AllTime = AllTime + Period1;
+                AllTime = AllTime + periodTicks;
                 dataPoints.Add(new DataPoint(AllTime / Timebase, WaveVoltage));
                 return dataPoints;
             }
@@ -397,8 +396,7 @@ namespace CommonLib.PatternFile
             {
                 var waveinfo = listWaveSlice[i];
                 WaveVoltage = listWaveSlice[i].voltage;
-                float xx = listWaveSlice[i].Time * Timebase;
-                WaveTime = (int)Math.Round(xx, 0);
+                WaveTime = (int)Math.Round(listWaveSlice[i].Time * Timebase, 0);
                 switch (waveinfo.waveType)
                 {
                     case eWaveSliceType.WAVE_DC:
@@ -409,7 +407,7 @@ namespace CommonLib.PatternFile
                                 // A final DC slice with time 0 takes whatever is left of the
                                 // period. With a period of 250 ticks and 180 already used, it gets
                                 // 70 ticks, that is 0.7.
-                                WaveTime = Period1 - AllTime;
+                                WaveTime = periodTicks - AllTime;
                                 // The remaining time can be negative when the earlier slices
                                 // already run past the period. The check is < 0, so exactly 0
                                 // ticks is still accepted.
@@ -458,7 +456,7 @@ namespace CommonLib.PatternFile
             }
             // Every path must sum exactly to the period in ticks. A time that does not round to a
             // whole tick can make this throw even when the float values look equal.
-            if (Period1 != AllTime)
+            if (periodTicks != AllTime)
                 throw (new Exception("总时间不等于周期"));
             return dataPoints;
         }
@@ -791,20 +789,19 @@ namespace CommonLib.PatternFile
 
                 if (countTable < countAllwave)
                 {
-                    int num2 = countAllwave - countTable;
                     // Pins past the table length are dropped; the missing ones are added below, so
                     // index i always matches table row i.
-                    allListWaveSlice.RemoveRange(countTable, num2);
+                    allListWaveSlice.RemoveRange(countTable, countAllwave - countTable);
                 }
                 for (Num = 0; Num < PatternTable.Rows.Count; Num++)
                 {
                     DataRow row = PatternTable.Rows[Num];
-                    string name = row["PG_PIN"].ToString();
-                    string name2 = row["Name"].ToString();
+                    string pgPin = row["PG_PIN"].ToString();
+                    string name = row["Name"].ToString();
                     if (Num >= allListWaveSlice.Count())
                         allListWaveSlice.Add(new PinWaveSliceArray());
-                    allListWaveSlice[Num].Name = name2;
-                    allListWaveSlice[Num].PGPin = name;
+                    allListWaveSlice[Num].Name = name;
+                    allListWaveSlice[Num].PGPin = pgPin;
                 }
             }
             catch (Exception ex)

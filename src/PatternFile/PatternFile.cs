@@ -323,7 +323,7 @@ namespace CommonLib.PatternFile
             this.PatternTable.Columns.Clear();
             var PG = new DataColumn("PG_PIN", typeof(string));
             var Name = new DataColumn("Name", typeof(string));
-            var Inv = new DataColumn("Inv", System.Type.GetType("System.Boolean"));
+            var Inv = new DataColumn("Inv", typeof(bool));
             this.PatternTable.Columns.Add(PG);
             this.PatternTable.Columns.Add(Name);
             this.PatternTable.Columns.Add(Inv);
@@ -340,7 +340,7 @@ namespace CommonLib.PatternFile
             var Td = new DataColumn("Td", typeof(string));
             var Tw = new DataColumn("Tw", typeof(string));
             var Tp = new DataColumn("Tp", typeof(string));
-            var Negative = new DataColumn("Negative", System.Type.GetType("System.Boolean"));
+            var Negative = new DataColumn("Negative", typeof(bool));
             this.PatternTable.Columns.Add(PG);
             this.PatternTable.Columns.Add(Name);
             this.PatternTable.Columns.Add(V1);
