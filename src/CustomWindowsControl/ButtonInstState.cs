@@ -31,17 +31,17 @@ namespace CommonLib.CustomWindowsControl
 			set
 			{
 				base.Tag = value;
-				foreach (var kky in this.Controls)
+				foreach (var control in this.Controls)
 				{
-					if (kky is Button)
+					if (control is Button)
 					{
-						Button  btn = (kky as Button);
+						Button  btn = (control as Button);
 						btn.Tag = value;
 					}
 
-					if (kky is Label)
+					if (control is Label)
 					{
-						Label  lbl = (kky as Label);
+						Label  lbl = (control as Label);
 						lbl.Tag = value;
 					}
 				}

@@ -99,8 +99,8 @@ namespace CommonLib.UserDB
             bool result = false;
             try
             {
-                string ds = string.Format("[User]='{0}'", EscapeFilterValue(UserName));
-                DataRow[] dr = dtUserInfo.Select(ds);
+                string filter = string.Format("[User]='{0}'", EscapeFilterValue(UserName));
+                DataRow[] dr = dtUserInfo.Select(filter);
                 
                 if (dr.Count() > 0)
                 {
@@ -146,8 +146,8 @@ namespace CommonLib.UserDB
             bool result = false;
             try
             {
-                string ds = string.Format("[User]='{0}'", EscapeFilterValue(UserName));
-                DataRow[] dr = dtUserInfo.Select(ds);
+                string filter = string.Format("[User]='{0}'", EscapeFilterValue(UserName));
+                DataRow[] dr = dtUserInfo.Select(filter);
 
                 if (dr.Count() > 0)
                 {
@@ -261,8 +261,8 @@ namespace CommonLib.UserDB
         {
             userLevel = UserLevel.NONE;
             CurrentUser = " ";
-            string ds = string.Format("User='{0}'", EscapeFilterValue(UserName));
-            DataRow[] dr = dtUserInfo.Select(ds);
+            string filter = string.Format("User='{0}'", EscapeFilterValue(UserName));
+            DataRow[] dr = dtUserInfo.Select(filter);
             if (dr == null || dr.Length == 0) return userLevel;
             UserLevel eTmpUserLevel = (UserLevel)Enum.Parse(typeof(UserLevel), dr[0]["UserLevel"].ToString());
             bool bEnalbed = Convert.ToBoolean(dr[0]["Enabled"]);
@@ -313,8 +313,8 @@ namespace CommonLib.UserDB
         #region 初始化用户表密码
         private void AddNewRecord(string UserName, string Password, UserLevel level, bool bEnalbed = true)
         {
-            string ds = string.Format("[User]='{0}'", EscapeFilterValue(UserName));
-            DataRow[] dr =dtUserInfo.Select(ds);
+            string filter = string.Format("[User]='{0}'", EscapeFilterValue(UserName));
+            DataRow[] dr =dtUserInfo.Select(filter);
             if (dr.Count() == 0)
             {
                 DataRow row = dtUserInfo.NewRow();

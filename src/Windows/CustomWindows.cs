@@ -63,7 +63,6 @@ namespace CommonLib.Windows
             for(int i=0;i<dgv.Columns.Count; i++)
             {
                 var typeTest = dgv.Columns[i].GetType();//获取的type  
-                var pinfo1 = typeTest.GetProperties(); //用Reflection  
 
                 PropertyInfo tempFindAttrib = typeTest.GetProperty(AttribName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
                 if (tempFindAttrib != null)
@@ -83,7 +82,6 @@ namespace CommonLib.Windows
             for (int i = 0; i < dgv.Rows.Count; i++)
             {
                 var typeTest = dgv.Rows[i].GetType();//获取的type  
-                var pinfo1 = typeTest.GetProperties(); //用Reflection  
 
                 PropertyInfo tempFindAttrib = typeTest.GetProperty(AttribName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
                 if (tempFindAttrib != null)
@@ -325,8 +323,7 @@ namespace CommonLib.Windows
                 if (InputPage.ShowDialog() == DialogResult.OK)
                 {
                     //不进行下一步操作则弹出此窗口	若用ShowDialog()							
-                    string strItm = comboBox.SelectedItem?.ToString() ?? string.Empty;
-                    return strItm;
+                    return comboBox.SelectedItem?.ToString() ?? string.Empty;
                 }
                 return string.Empty;
             }
@@ -350,18 +347,18 @@ namespace CommonLib.Windows
             // Height grows 50 px per option; 3 options give 50 * 4 + 80 = 280.
             InputPage.Height = 50 * (StrRadioBut.Count() + 1) + 80;
 
-            RadioButton txtGetStr = null;
+            RadioButton radioButton = null;
             int iTop = 0;
             foreach (string s in StrRadioBut)
             {
-                txtGetStr = new RadioButton();
-                txtGetStr.Left = 30;
+                radioButton = new RadioButton();
+                radioButton.Left = 30;
                 // Options are stacked by their own height plus 10 px; with the default 24 px
                 // height the tops are 45, 79, 113.
-                txtGetStr.Top = 45 + (10 + txtGetStr.Height) * iTop++;
-                txtGetStr.Width = 160;
-                txtGetStr.Parent = InputPage;
-                txtGetStr.Text = s;              
+                radioButton.Top = 45 + (10 + radioButton.Height) * iTop++;
+                radioButton.Width = 160;
+                radioButton.Parent = InputPage;
+                radioButton.Text = s;              
             }
 
             //初始化确定按钮
