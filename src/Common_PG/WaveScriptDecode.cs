@@ -122,14 +122,14 @@ namespace CommonLib.Common_PG
                 //位移16位代表结束，位移0位表示起始位置
                 roundStep = (roundend << 16) + roundstart;
                 StepCnt = List.Count;
-                string a = pattern_Pin_param+ "\t输出信号:\t:\n";
+                string trace = pattern_Pin_param+ "\t输出信号:\t:\n";
                 for (int i = 0; i < List.Count; ++i)
                 {
-                    a += string.Format("电压{0},时间{1},",List[i].Voltage,List[i].RunTime);
+                    trace += string.Format("电压{0},时间{1},",List[i].Voltage,List[i].RunTime);
                     
                 }
-                a += string.Format("跳转起始点{0},结束点{1},跳转次数{2}",roundstart,roundend,LoopCount);
-                Debug.WriteLine(a+ "RoundStep={0}\t", roundStep);
+                trace += string.Format("跳转起始点{0},结束点{1},跳转次数{2}",roundstart,roundend,LoopCount);
+                Debug.WriteLine(trace+ "RoundStep={0}\t", roundStep);
             }
             catch (Exception ex)
             {

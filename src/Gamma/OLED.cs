@@ -721,10 +721,10 @@ namespace CommonLib.Gamma
 
             // CIE 1976 u'v' denominator. When it is 0 the results are infinite or NaN and are
             // reported as 0.
-            double so = -2 * x + 12 * y + 3;
+            double denominator = -2 * x + 12 * y + 3;
 
-            u = 4 * x / so;
-            v = 9 * y / so;
+            u = 4 * x / denominator;
+            v = 9 * y / denominator;
 
             if (double.IsInfinity(u) || double.IsNaN(u)) u = 0;
             if (double.IsInfinity(v) || double.IsNaN(v)) v = 0;
@@ -744,10 +744,10 @@ namespace CommonLib.Gamma
         {
             // Example: nt 100, K 1, Current 0.5 → 200. A zero Current gives infinity, which is
             // returned as 0.
-            double so = (nt * K / Current);
-            if (double.IsInfinity(so) || double.IsNaN(so))
-                so = 0;
-            return so;
+            double efficiency = (nt * K / Current);
+            if (double.IsInfinity(efficiency) || double.IsNaN(efficiency))
+                efficiency = 0;
+            return efficiency;
         }
 
     }

@@ -485,30 +485,30 @@ namespace CommonLib.IO
                 //初始化字符串
                 foreach (DataTable dt in ds.Tables)
                 {
-                    string stringLine1 = "";                      //清空
+                    string stringLine = "";                      //清空
 
                     for (int i = 0; i < dt.Columns.Count; i++)
                     {
-                        stringLine1 += dt.Columns[i].ToString()  + ",";     
+                        stringLine += dt.Columns[i].ToString()  + ",";     
                     }
 
                     // A table with no columns makes this Remove(-1) throw.
-                    stringLine1 = stringLine1.Remove(stringLine1.Length - 1);
+                    stringLine = stringLine.Remove(stringLine.Length - 1);
                     //写入处理后的一行
-                    sw.WriteLine(stringLine1);
+                    sw.WriteLine(stringLine);
 
 
                     for (int i = 0; i < dt.Rows.Count; i++)
                     {
-                        stringLine1 = "";                                        //清空
+                        stringLine = "";                                        //清空
                         for (int j = 0; j < dt.Columns.Count; j++)
                         {
-                            stringLine1 += dt.Rows[i][j].ToString()  + ",";
+                            stringLine += dt.Rows[i][j].ToString()  + ",";
                         }
                         //去除最后多余的一个逗号
-                        stringLine1 = stringLine1.Remove(stringLine1.Length - 1);
+                        stringLine = stringLine.Remove(stringLine.Length - 1);
                         //写入处理后的一行
-                        sw.WriteLine(stringLine1);
+                        sw.WriteLine(stringLine);
                     }
                     sw.WriteLine("\n");
                 }
@@ -560,27 +560,27 @@ namespace CommonLib.IO
                 //指定写入路径
                 sw.BaseStream.Seek(0, System.IO.SeekOrigin.End);
                 //初始化字符串
-                string stringLine1 = "";                      //清空
+                string stringLine = "";                      //清空
                 for (int i = 0; i < dt.Columns.Count; i++)
                 {
-                    stringLine1 += dt.Columns[i].ToString()+ ",";
+                    stringLine += dt.Columns[i].ToString()+ ",";
 
                 }
                 //去除最后多余的一个逗号
-                stringLine1 = stringLine1.Remove(stringLine1.Length - 1);
-                sw.WriteLine(stringLine1);
+                stringLine = stringLine.Remove(stringLine.Length - 1);
+                sw.WriteLine(stringLine);
 
                 for (int i = 0; i < dt.Rows.Count; i++)
                 {
-                    stringLine1 = "";//清空
+                    stringLine = "";//清空
                     for (int j = 0; j < dt.Columns.Count; j++)
                     {
-                        stringLine1 += dt.Rows[i][j].ToString()  + ",";
+                        stringLine += dt.Rows[i][j].ToString()  + ",";
                     }
                     //去除最后多余的一个逗号
-                    stringLine1 = stringLine1.Remove(stringLine1.Length - 1);
+                    stringLine = stringLine.Remove(stringLine.Length - 1);
                     //写入处理后的一行
-                    sw.WriteLine(stringLine1);
+                    sw.WriteLine(stringLine);
                 }
 
                 //清空缓冲区

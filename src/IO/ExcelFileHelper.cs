@@ -385,9 +385,9 @@ namespace CommonLib.IO
                         {
                             // Int and double values go through a text round trip; if parsing fails
                             // the cell is written as 0.
-                            double value1 = 0.0;
-                            double.TryParse(value.ToString(), out value1);
-                            cell.SetCellValue(value1);
+                            double number = 0.0;
+                            double.TryParse(value.ToString(), out number);
+                            cell.SetCellValue(number);
                         }
                         else if (rowType == typeof(TimeSpan))
                         {
@@ -487,14 +487,14 @@ namespace CommonLib.IO
                     // Append mode writes only the last row of the table, and throws if the table
                     // has no rows.
                     DataRow r = dtData.Rows[dtData.Rows.Count - 1];
-                    string data1 = "";
+                    string rowLine = "";
                     for (int i = 0; i < dtData.Columns.Count; i++)
                     {
                         if (dtData.Columns[i].ColumnName == "平台编号")//ColumnName
                         {
                             // Values in this column are wrapped in brackets, which CsvToDataTable
                             // strips off again when it reads them.
-                            data1 += CsvField("[" + r[i] + "]") + ",";
+                            rowLine += CsvField("[" + r[i] + "]") + ",";
                         }
                         else
                         {
@@ -502,42 +502,42 @@ namespace CommonLib.IO
                             {
                                 // Dates use a fixed pattern that CsvToDataTable parses back with
                                 // ParseExact; an empty date stays empty.
-                                data1 += (r[i] == DBNull.Value ? "" : Convert.ToDateTime(r[i]).ToString("yyyy-MM-dd-HH:mm:ss")) + ",";
+                                rowLine += (r[i] == DBNull.Value ? "" : Convert.ToDateTime(r[i]).ToString("yyyy-MM-dd-HH:mm:ss")) + ",";
                             }
                             else
                             {
-                                data1 += CsvField(r[i]) + ",";
+                                rowLine += CsvField(r[i]) + ",";
                             }
                         }
                     }
 
-                    sw.WriteLine(data1.Substring(0, data1.Length - 1));
+                    sw.WriteLine(rowLine.Substring(0, rowLine.Length - 1));
                 }
                 else
                 {
                     sw.WriteLine(data.Substring(0, data.Length - 1));
                     foreach (DataRow r in dtData.Rows)
                     {
-                        string data1 = "";
+                        string rowLine = "";
                         for (int i = 0; i < dtData.Columns.Count; i++)
                         {
                             if (dtData.Columns[i].ColumnName == "平台编号")//ColumnName
                             {
-                                data1 += CsvField("[" + r[i] + "]") + ",";
+                                rowLine += CsvField("[" + r[i] + "]") + ",";
                             }
                             else//string int datetime 
                             {
                                 if (dtData.Columns[i].DataType.Name == "DateTime")
                                 {
-                                    data1 += (r[i] == DBNull.Value ? "" : Convert.ToDateTime(r[i]).ToString("yyyy-MM-dd-HH:mm:ss")) + ",";
+                                    rowLine += (r[i] == DBNull.Value ? "" : Convert.ToDateTime(r[i]).ToString("yyyy-MM-dd-HH:mm:ss")) + ",";
                                 }
                                 else
                                 {
-                                    data1 += CsvField(r[i]) + ",";
+                                    rowLine += CsvField(r[i]) + ",";
                                 }
                             }
                         }
-                        sw.WriteLine(data1.Substring(0, data1.Length - 1));
+                        sw.WriteLine(rowLine.Substring(0, rowLine.Length - 1));
                     }
                 }
 

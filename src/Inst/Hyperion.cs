@@ -234,9 +234,9 @@ namespace CommonLib.Inst
                     // ReadAll before this reply arrives.
                     EventReceive.Reset();
                     serPort.Write(sendstr);
-                    string rr = ReadAll();
+                    string reply = ReadAll();
 
-                    string[] strArr = rr.Split(',');
+                    string[] strArr = reply.Split(',');
                     // At least 4 fields are needed. The reply ends in ",0,0", which ReadAll uses
                     // as its terminator.
                     if (strArr.Count() > 3)

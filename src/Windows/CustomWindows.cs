@@ -392,10 +392,10 @@ namespace CommonLib.Windows
                     {
                         if (v is RadioButton)
                         {
-                            var vv = v as RadioButton;
-                            if (vv.Checked)
+                            var radio = v as RadioButton;
+                            if (radio.Checked)
                             {
-                                str = vv.Text;
+                                str = radio.Text;
                                 break;
                             }
                         }
