@@ -76,7 +76,6 @@ namespace CommonLib.Extension
                     {
                         System.Collections.IDictionary dictionary =
                           (System.Collections.IDictionary)fieldinfos[i].GetValue(obj);
-                        index = 0;
                         foreach (System.Collections.DictionaryEntry item in (IDictionary)DTE)
                         {
                             tType = item.Value == null ? null : item.Value.GetType().GetInterface("ICloneable", true);
@@ -85,7 +84,6 @@ namespace CommonLib.Extension
                                 System.ICloneable Clone = (System.ICloneable)item.Value;
                                 dictionary[item.Key] = Clone.Clone();
                             }
-                            index++;
                         }
                     }
 

@@ -431,9 +431,6 @@ namespace CommonLib.IO
                 LogStorage.Logs.Add(LogLevel.Error, xlsFileName + "\n" + e.Message + "\n" + e.StackTrace);
                 return false;
             }
-            finally
-            {
-            }
             return true;
         }
 
