@@ -107,14 +107,14 @@ namespace CommonLib.IO.NetPackage
             {
                 Int32 res = SendARP(ldest, lhost, ref macinfo, ref len);
                 // A host that does not answer gives the same "0" as an error.
-                if (res != 0) return 0.ToString();
+                if (res != 0) return "0";
                 return BitConverter.ToString(BitConverter.GetBytes(macinfo), 0, 6);
             }
             catch (Exception err)
             {
                 Console.WriteLine("Error:{0}", err.Message);
             }
-            return 0.ToString();
+            return "0";
         }
         #endregion
 
