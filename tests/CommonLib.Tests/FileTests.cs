@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using CommonLib.Extension;
@@ -80,11 +81,22 @@ namespace CommonLib.Tests
             }
         }
 
-        static void TranslateWords(List<string> results)
+        static Translate.Translate TranslateWords(List<string> results)
         {
             var translate = new Translate.Translate();
             results.Add(translate.GetTranslate("开始"));
             results.Add(translate.GetTranslate("Gamma, fine"));
+            return translate;
+        }
+
+        /// <summary>
+        /// Runs the finalizer now, in this test's folder: left to the collector, it writes the
+        /// table into whatever folder is current when it runs, even while a test reads the file.
+        /// </summary>
+        static void RunFinalizer(Translate.Translate translate)
+        {
+            typeof(Translate.Translate).GetMethod("Finalize", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(translate, null);
+            GC.SuppressFinalize(translate);
         }
 
         [Fact]
@@ -94,10 +106,9 @@ namespace CommonLib.Tests
             {
                 File.WriteAllText("TranslateDic.json", "{\"开始\":\"Start\"}");
                 var results = new List<string>();
-                TranslateWords(results);
+                var translate = TranslateWords(results);
                 string before = File.ReadAllText("TranslateDic.json");
-                GC.Collect();
-                GC.WaitForPendingFinalizers();
+                RunFinalizer(translate);
 
                 Assert.Equal(new[] { "Start", "Gamma, fine" }, results);
                 var expected = new Dictionary<string, string> { { "开始", "Start" }, { "Gamma, fine", "Gamma, fine" } };
@@ -114,15 +125,11 @@ namespace CommonLib.Tests
             {
                 var results = new List<string>();
                 File.WriteAllText("TranslateDic.json", "{\"开始\":");
-                TranslateWords(results);
-                GC.Collect();
-                GC.WaitForPendingFinalizers();
+                RunFinalizer(TranslateWords(results));
                 Assert.Equal("{\"开始\":", File.ReadAllText("TranslateDic.json"));
 
                 File.WriteAllText("TranslateDic.json", "null");
-                TranslateWords(results);
-                GC.Collect();
-                GC.WaitForPendingFinalizers();
+                RunFinalizer(TranslateWords(results));
                 Assert.Equal(new[] { "开始", "Gamma, fine", "开始", "Gamma, fine" }, results);
             }
         }
