@@ -46,20 +46,20 @@ namespace CommonLib.Extension
                 System.Type IDIEnum = f.FieldType.GetInterface("IEnumerable", true);
                 if (IDIEnum != null && f.GetValue(objSrc) != null)
                 {
-                    IEnumerable DTE = (IEnumerable)f.GetValue(objSrc);
+                    IEnumerable sourceItems = (IEnumerable)f.GetValue(objSrc);
                     System.Type IDList = fieldinfos[i].FieldType.GetInterface("IList", true);
                     System.Type DicList = fieldinfos[i].FieldType.GetInterface("IDictionary", true);
                     int index = 0;
                     // A list or dictionary copied above by reference is replaced by a new one of
                     // the same type, so the clones below go into the copy and not into the source.
-                    if ((IDList != null || DicList != null) && ReferenceEquals(fieldinfos[i].GetValue(obj), DTE))
+                    if ((IDList != null || DicList != null) && ReferenceEquals(fieldinfos[i].GetValue(obj), sourceItems))
                     {
-                        fieldinfos[i].SetValue(obj, Activator.CreateInstance(fieldinfos[i].FieldType, DTE));
+                        fieldinfos[i].SetValue(obj, Activator.CreateInstance(fieldinfos[i].FieldType, sourceItems));
                     }
                     if (IDList != null)
                     {
                         IList listg = (IList)fieldinfos[i].GetValue(obj);
-                        foreach (object v in DTE)
+                        foreach (object v in sourceItems)
                         {
                             tType = v == null ? null : v.GetType().GetInterface("ICloneable", true);
                             if (tType != null)
@@ -76,7 +76,7 @@ namespace CommonLib.Extension
                     {
                         System.Collections.IDictionary dictionary =
                           (System.Collections.IDictionary)fieldinfos[i].GetValue(obj);
-                        foreach (System.Collections.DictionaryEntry item in (IDictionary)DTE)
+                        foreach (System.Collections.DictionaryEntry item in (IDictionary)sourceItems)
                         {
                             tType = item.Value == null ? null : item.Value.GetType().GetInterface("ICloneable", true);
                             if (tType != null)

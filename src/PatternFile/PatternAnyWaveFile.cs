@@ -568,13 +568,13 @@ namespace CommonLib.PatternFile
             // The first group whose member list holds this pin's name decides which pins get the
             // copy.
             var OLEDPinGroup = DicCombPinArray.AsEnumerable()
-                .Where(keypair1 => keypair1.Value.Contains(OLEDPinName)).Select(keypair2 => keypair2);
+                .Where(pair => pair.Value.Contains(OLEDPinName));
             /// 查询OLEDPin组对应的OLEDPin;
             ///
             if (OLEDPinGroup.Count() > 0)
             {
                 BindingList<string> PinArray = OLEDPinGroup.ToArray()[0].Value;
-                var matePins = allListWaveSlice.AsEnumerable().Where((listwavSlice) => PinArray.Contains(listwavSlice.Name)).Select(q => q);
+                var matePins = allListWaveSlice.AsEnumerable().Where((listwavSlice) => PinArray.Contains(listwavSlice.Name));
                 foreach (var pin in matePins)
                 {
                     //假如关联的pin中有相同的关联pgpin，跳过这次循环
@@ -624,8 +624,8 @@ namespace CommonLib.PatternFile
             List<string> names = allListWaveSlice.AsEnumerable()
                             .Select(listwavSlice => listwavSlice.Name).Distinct().ToList();
             //加上电压计算器中的PIN
-            string[] key1 = DicVoltage.Keys.ToArray();
-            foreach (var item in key1)
+            string[] voltageNames = DicVoltage.Keys.ToArray();
+            foreach (var item in voltageNames)
             {
                 if (names.Contains(item) == false)
                 {
